@@ -1,0 +1,5 @@
+namespace Platform.Products.FacetClassifier.EntityChangesAudit;
+
+public record ChangedValue(
+    string Value,
+    ChangeType ChangeType);

@@ -1,0 +1,38 @@
+using FluentValidation;
+using MediatR;
+using Core.Exceptions;
+using Core.RabbitMqTransport.MediatR;
+using Microsoft.EntityFrameworkCore;
+using Platform.Products.FacetClassifier.Storage;
+
+namespace Platform.Products.FacetClassifier.FacetSelections.Changes.Update;
+
+public record Command(Guid Id, Selection Selection) : IRequest, IRequest<Unit>
+{
+	#region Validator
+
+	internal sealed class Validator : AbstractValidator<Command>
+	{
+		public Validator(FacetClassifierDbContext dbContext)
+		{
+			RuleFor(x => x.Selection)
+				.SetValidator(new Selection.Validator(dbContext));
+
+			When(x => x.Selection.Filters is not null, () =>
+			{
+				// Requires a features query in which every group names an id, or a non-empty
+				// class, brand or facet list. An empty FeaturesQuery passes All, so it counts as
+				// enough.
+				RuleFor(x => x.Selection.Filters)
+					.Must(x =>
+						(x.FeaturesQuery is not null && x.FeaturesQuery.All(y => y.Query.Any()))
+						|| x.Classes?.Any() == true
+						|| x.Brands?.Any() == true
+						|| x.Facets?.Any() == true)
+					.WithMessage("notEnoughFilters");
+			});
+		}
+	}
+
+	#endregion
+}
