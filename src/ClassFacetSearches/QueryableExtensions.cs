@@ -10,13 +10,13 @@ internal static class QueryableExtensions
 	/// <summary>
 	/// Matches on both class and language, so callers can expect at most one row per key.
 	/// </summary>
-	public static IQueryable<FacetSearch> WhereKey(this IQueryable<FacetSearch> queryable, Key key)
+	public static IQueryable<Storage.ClassFacetSearches.FacetSearch> WhereKey(this IQueryable<Storage.ClassFacetSearches.FacetSearch> queryable, Key key)
 	{
 		return queryable.Where(cfs => cfs.ClassId == key.ClassId && cfs.LanguageId == key.LanguageId);
 	}
 
-	public static IQueryable<FacetSearch> GetQueryableWithIncludesForCreatedOrUpdatedEvent(
-		this IQueryable<FacetSearch> queryable)
+	public static IQueryable<Storage.ClassFacetSearches.FacetSearch> GetQueryableWithIncludesForCreatedOrUpdatedEvent(
+		this IQueryable<Storage.ClassFacetSearches.FacetSearch> queryable)
 	{
 		// Loads the class's parent chain up to five levels, each ancestor with its facet searches.
 		// Ancestors above the fifth parent are not loaded. Each level repeats the full path

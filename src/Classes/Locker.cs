@@ -16,6 +16,6 @@ public sealed class Locker
 	/// </summary>
 	public Task<ILock> TryLock(Guid classId, CancellationToken ct = default)
 	{
-		return _lockManager.TryAcquire($"products-facet-classifier.class.{classId}", ct: ct);
+		return _lockManager.TryAcquire($"products-facet-classifier.class.{classId}", cancellationToken: ct);
 	}
 }

@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using Platform.Products.FacetClassifier.Contracts;
 using Platform.Products.FacetClassifier.Contracts.FacetsMatching;
 using Platform.Products.FacetClassifier.Contracts.FacetsMatching.GetResultClassesForFacetsFullData;
 

@@ -40,7 +40,7 @@ public sealed class CommandHandler : IRequestHandler<Command, Contracts.ClassFac
 			CancellationToken.None);
 
 		await _mediator.Send(
-			new ClassChanged.Command(
+			new EntityChangesAudit.ClassChanged.Command(
 				ChangeType.Add,
 				theEntity.ClassId,
 				theEntity.LanguageId,

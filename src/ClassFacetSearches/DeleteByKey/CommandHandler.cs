@@ -47,7 +47,7 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
 
 		// The definition being removed is passed on with the delete.
 		await _mediator.Send(
-			new ClassChanged.Command(
+			new EntityChangesAudit.ClassChanged.Command(
 				ChangeType.Delete,
 				theEntity.ClassId,
 				theEntity.LanguageId,

@@ -11,7 +11,7 @@ using Platform.Products.FacetClassifier.Storage.Facets;
 
 namespace Platform.Products.FacetClassifier.ClassFacetSearches.GetPageAsCreatedOrUpdatedEvents;
 
-public sealed class QueryHandler
+public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<CreatedOrUpdatedEvent>>
 {
 	private readonly FacetClassifierDbContext _dbContext;
 

@@ -14,7 +14,7 @@ public class Job : IJob;
 /// <summary>
 /// Rewrites each class's facet count from the query results, 5000 classes per update command.
 /// </summary>
-public class JobHandler
+public class JobHandler : IJobHandler<Job>
 {
     private readonly IMediator _mediator;
     private readonly ILogger _logger;

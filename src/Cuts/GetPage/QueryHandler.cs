@@ -5,7 +5,7 @@ using Platform.Products.FacetClassifier.Storage.Cuts;
 
 namespace Platform.Products.FacetClassifier.Cuts.GetPage;
 
-public sealed class QueryHandler
+public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<Cut>>
 {
 	private readonly FacetClassifierDbContext _dbContext;
 

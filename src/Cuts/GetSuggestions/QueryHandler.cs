@@ -4,7 +4,7 @@ using Platform.Products.FacetClassifier.Storage;
 
 namespace Platform.Products.FacetClassifier.Cuts.GetSuggestions;
 
-public sealed class QueryHandler
+public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<IdName<string>>>
 {
 	private readonly FacetClassifierDbContext _dbContext;
 

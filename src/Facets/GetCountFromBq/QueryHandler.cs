@@ -30,11 +30,11 @@ public sealed class QueryHandler : IRequestHandler<Query, long>
             request.OnlyWithConflicts,
             request.Ids);
                
-        return (await (await _client
+        return await (await _client
                     .ExecuteQueryAsync(
                         $"select count(*) as count from {_bqOptions.DatasetName}.{QuoteIdentifier(request.TableName)} {where}",
                         new List<BigQueryParameter>(), cancellationToken: cancellationToken))
-                .GetRowsAsync())
+                .GetRowsAsync()
             .Select(x => (long)x["count"])
             .SingleAsync(cancellationToken);
     }

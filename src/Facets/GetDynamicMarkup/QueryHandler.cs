@@ -2,7 +2,7 @@ using Core.Contracts;
 using MediatR;
 using Platform.Products.FacetClassifier.Contracts.Classes.Get;
 using Platform.Products.FacetClassifier.Contracts.Facets;
-using Platform.Products.FacetClassifier.Contracts.Facets.Facet;
+using static Platform.Products.FacetClassifier.Contracts.Facets.Facet;
 using Platform.Products.FacetClassifier.Contracts.FacetsMatching.GetJoinedMarkupForFacets;
 using static Khaos.Avalanche.EnumerableExtensions;
 using static System.Collections.Immutable.ImmutableArray;
@@ -30,7 +30,7 @@ public sealed class QueryHandler : IRequestHandler<Query, IReadOnlyCollection<Re
             cancellationToken);
 
         var classNamesMap = await mediator.Send(
-            new GetIdNamesMap.Query(joinedFacetsMarkup.Select(facetMarkup => new[]
+            new Contracts.Classes.Get.GetIdNamesMap.Query(joinedFacetsMarkup.Select(facetMarkup => new[]
                     {
                         facetMarkup.Classes.ExpertlyAssigned?.Id, facetMarkup.Classes.ExpertlyPredicted?.First?.Id,
                         facetMarkup.Classes.ExpertlyPredicted?.Second?.Id, facetMarkup.Classes.AutomaticPredicted?.Id

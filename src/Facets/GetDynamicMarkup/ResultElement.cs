@@ -1,4 +1,4 @@
-using Platform.Products.FacetClassifier.Contracts.Facets.Facet;
+using static Platform.Products.FacetClassifier.Contracts.Facets.Facet;
 
 namespace Platform.Products.FacetClassifier.Facets.GetDynamicMarkup;
 

@@ -53,7 +53,7 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
                         (
                             x => new ChangedValue
                             (
-                                Id: x.Id,
+                                Value: x.Id,
                                 ChangeType: ChangeType.Delete
                             )
                         )

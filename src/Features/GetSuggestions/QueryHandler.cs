@@ -7,7 +7,7 @@ namespace Platform.Products.FacetClassifier.Features.GetSuggestions;
 /// <summary>
 ///     Query handler
 /// </summary>
-public sealed class QueryHandler
+public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<IdName<string>>>
 {
     private readonly FacetClassifierDbContext _dbContext;
 
@@ -18,7 +18,7 @@ public sealed class QueryHandler
 
     public async Task<PageableReadOnlyCollection<IdName<string>>> Handle(Query request, CancellationToken cancellationToken)
     {
-        IQueryable<Feature> queryable = _dbContext.Features
+        IQueryable<Storage.Features.Feature> queryable = _dbContext.Features
             .AsQueryable()
             .AsNoTracking();
         if (!string.IsNullOrWhiteSpace(request.LanguageId))

@@ -10,7 +10,7 @@ using Platform.Products.FacetClassifier.LegacyBrands.GetPageFromBq;
 
 namespace Platform.Products.FacetClassifier.LegacyBrands.GetPage;
 
-public sealed class QueryHandler
+public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<ResultElement>>
 {
     private readonly IMediator _mediator;
 

@@ -20,7 +20,7 @@ public record Query : IRequest<PageableReadOnlyCollection<ResultElement>>, IPage
 	public SortDirectionType SortDirection { get; set; }
 }
 
-public sealed class QueryHandler
+public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<ResultElement>>
 {
 	public QueryHandler(IMediator mediator) => _mediator = mediator;
 	private readonly IMediator _mediator;

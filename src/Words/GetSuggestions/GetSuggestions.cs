@@ -23,7 +23,7 @@ public record Query : IRequest<PageableReadOnlyCollection<IdName<string>>>, IPag
 	uint IPageableRequest.DefaultPageCount => 5;
 }
 
-public sealed class QueryHandler
+public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<IdName<string>>>
 {
 	public QueryHandler(IMediator mediator) => _mediator = mediator;
 	private readonly IMediator _mediator;

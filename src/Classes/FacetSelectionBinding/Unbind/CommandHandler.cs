@@ -1,4 +1,5 @@
 using Core.Contracts;
+using FluentValidation;
 using Core.Locking;
 using MediatR;
 using Microsoft.EntityFrameworkCore;

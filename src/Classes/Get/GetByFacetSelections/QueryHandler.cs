@@ -12,7 +12,7 @@ using MediatR;
 using ArgumentOutOfRangeException = System.ArgumentOutOfRangeException;
 namespace Platform.Products.FacetClassifier.Classes.Get.GetByFacetSelections;
 
-public sealed class QueryHandler
+public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<ResultElement>>
 {
     private readonly FacetClassifierDbContext _dbContext;
     private readonly IMediator _mediator;

@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 
 namespace Platform.Products.FacetClassifier.Classes.Get.GetByFacetSelectionsWithHierarchy;
 
-public sealed class QueryHandler
+public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<ResultElement>>
 {
     private readonly FacetClassifierDbContext _dbContext;
     private readonly IMediator _mediator;
@@ -133,7 +133,10 @@ public sealed class QueryHandler
         
         IOrderedEnumerable<ResultElement> orderedQuery = request.SortBy switch
         {
-            SortType.FacetsCountFromCurrentSelection =>  request.SortDirection is SortDirectionType.Ascending or SortDirectionType.Default 
+            SortType.CreatedDate => request.SortDirection is SortDirectionType.Ascending or SortDirectionType.Default
+                ? items.OrderBy(x => x.CreatedAt)
+                : items.OrderByDescending(x => x.CreatedAt),
+            SortType.FacetsExpertCountFromCurrentSelection =>  request.SortDirection is SortDirectionType.Ascending or SortDirectionType.Default 
                 ? items.OrderBy(x => x.FacetsCountFromCurrentSelection.Expert) 
                 : items.OrderByDescending(x => x.FacetsCountFromCurrentSelection.Expert),
             SortType.FacetsAutomaticCountFromCurrentSelection => request.SortDirection is SortDirectionType.Ascending or SortDirectionType.Default 
@@ -178,7 +181,7 @@ public sealed class QueryHandler
         var brandIds = rawClasses.Where(x => x.BrandId is not null).Select(c => c.BrandId!.Value).Distinct()
             .ToImmutableArray();
 
-        var brandsQuery = await _mediator.Send(new GetList.Query(brandIds), cancellationToken);
+        var brandsQuery = await _mediator.Send(new Brands.GetList.Query(brandIds), cancellationToken);
 
         return brandsQuery.ToDictionary(x => x.Id, x => x.Name);
     }

@@ -11,7 +11,7 @@ using Platform.Products.FacetClassifier.Storage.Classes;
 
 namespace Platform.Products.FacetClassifier.Classes.Get.GetSuggestionsPage;
 
-public sealed class QueryHandler
+public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<ResultElement>>
 {
 	private readonly FacetClassifierDbContext _dbContext;
 

@@ -1,5 +1,5 @@
 using MediatR;
-using Platform.Products.FacetClassifier.Storage.FacetSelections.Definition;
+using static Platform.Products.FacetClassifier.Storage.FacetSelections.Definition;
 
 namespace Platform.Products.FacetClassifier.FacetSelections.Changes.RecreateFacetsInBq;
 

@@ -6,7 +6,7 @@ using Microsoft.Extensions.Options;
 using Platform.Products.FacetClassifier.FacetSelections.Changes.RecreateFacetsInBq.QueryFilters;
 using Platform.Products.FacetClassifier.Storage;
 using Platform.Products.FacetClassifier.Storage.Classes;
-using Platform.Products.FacetClassifier.Storage.FacetSelections.Definition;
+using static Platform.Products.FacetClassifier.Storage.FacetSelections.Definition;
 
 using FacetsClassificationStatus = Platform.Products.FacetClassifier.Storage.FacetSelections.Definition.FacetsClassificationStatus;
 

@@ -35,7 +35,7 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
                                  )
                                  select
                                      c9.legacy_brand_id as brand_id,
-                                     brand.brand_name,
+                                     brand.brand_name as name,
                                      c9.facets_count
                                  from c9
                                  left join {2}.platforms_view.brand_view as brand on brand.brand_id = c9.legacy_brand_id

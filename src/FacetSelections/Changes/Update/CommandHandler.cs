@@ -32,7 +32,7 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
         // exist.
         await new Command.Validator(_dbContext).ValidateAndThrowAsync(request, cancellationToken);
 
-        Selection? theEntity = await _dbContext.FacetSelections.AsQueryable().SingleOrDefaultAsync(fs => fs.Id == request.Id, cancellationToken);
+        Storage.FacetSelections.Selection? theEntity = await _dbContext.FacetSelections.AsQueryable().SingleOrDefaultAsync(fs => fs.Id == request.Id, cancellationToken);
 
         if (theEntity is null)
         {
@@ -80,6 +80,7 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
         // Leaving Ready means a further update is rejected by the check above until the status
         // returns to Ready.
         theEntity.Status = Status.NeedRecalculation;
+        theEntity.UpdatedAt = DateTimeOffset.UtcNow;
 
         await _dbContext.SaveChangesAsync(cancellationToken);
 

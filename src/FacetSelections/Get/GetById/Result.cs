@@ -63,17 +63,17 @@ public record Result : Selection
                         fq.Query.Select(fqq => new IdName<string> { Id = fqq, Name = fqq }).ToImmutableArray()
                     )
                 ).ToImmutableArray(),
-                BrandIds: source.Definition.Filters.BrandIds?.Select(bid =>
+                Brands: source.Definition.Filters.BrandIds?.Select(bid =>
                     new IdName
                     {
                         Id = bid, Name = brandNamesMap[bid]
                     }).ToImmutableArray(),
-                ClassIds: source.Definition.Filters.ClassIds?.Select(cid =>
+                Classes: source.Definition.Filters.ClassIds?.Select(cid =>
                     new IdName
                     {
                         Id = cid, Name = classNamesMap[cid]
                     }).ToImmutableArray(),
-                FacetIds: source.Definition.Filters.FacetIds?.Select(cid =>
+                Facets: source.Definition.Filters.FacetIds?.Select(cid =>
                     new IdName
                     {
                         Id = cid, Name = facetNamesMap[cid]

@@ -8,7 +8,7 @@ namespace Platform.Products.FacetClassifier.Features.Slow.GetPage;
 /// <summary>
 ///     Query handler
 /// </summary>
-public sealed class QueryHandler
+public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<ResultElement>>
 {
     private readonly IMediator _mediator;
 

@@ -1,6 +1,6 @@
 using System.Text;
 using Google.Cloud.BigQuery.V2;
-using Platform.Products.FacetClassifier.Storage.FacetSelections.Definition;
+using static Platform.Products.FacetClassifier.Storage.FacetSelections.Definition;
 
 using Range = Platform.Products.FacetClassifier.Storage.FacetSelections.Definition.Range;
 

@@ -1,0 +1,3 @@
+namespace Platform.Products.FacetClassifier.Contracts.Facets;
+
+public record Localization(string LocalityId, string LanguageId);

@@ -1,0 +1,3 @@
+namespace Platform.Products.FacetClassifier.Contracts.Features;
+
+public record Feature(string LanguageId, string Id);

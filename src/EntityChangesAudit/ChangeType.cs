@@ -1,0 +1,8 @@
+namespace Platform.Products.FacetClassifier.EntityChangesAudit;
+
+public enum ChangeType
+{
+    Add,
+    Update,
+    Delete
+}

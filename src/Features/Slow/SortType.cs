@@ -1,0 +1,7 @@
+namespace Platform.Products.FacetClassifier.Features.Slow;
+
+public enum SortType
+{
+    CommonFacetCount,
+    IsExactWord
+}

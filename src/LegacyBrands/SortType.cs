@@ -1,0 +1,6 @@
+namespace Platform.Products.FacetClassifier.LegacyBrands;
+
+public enum SortType
+{
+	Name
+}

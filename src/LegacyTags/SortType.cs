@@ -1,0 +1,6 @@
+namespace Platform.Products.FacetClassifier.LegacyTags;
+
+public enum SortType
+{
+    Name
+}

@@ -1,0 +1,7 @@
+namespace Platform.Products.FacetClassifier.Storage.Binding;
+
+public enum ActionType
+{
+	Bind,
+	Unbind
+}

@@ -1,0 +1,7 @@
+namespace Platform.Products.FacetClassifier.Words;
+
+public enum SortType
+{
+	IndexedFacets,
+	IsExactFeature
+}
