@@ -7,7 +7,7 @@ using RabbitMQ.Client;
 namespace Core.RabbitMqTransport.MediatR;
 
 /// <summary>
-/// Settings under "rabbitMq": hostName, port, userName, password (RabbitMQ's defaults when
+/// Settings under "rabbitMq": hostName, port, virtualHost, userName, password (RabbitMQ's defaults when
 /// absent). Every exchange is a durable fanout.
 /// </summary>
 public sealed class BusConnection(IConfiguration configuration) : IAsyncDisposable
@@ -32,6 +32,7 @@ public sealed class BusConnection(IConfiguration configuration) : IAsyncDisposab
 				{
 					HostName = section["hostName"] ?? "localhost",
 					Port = section.GetValue("port", 5672),
+					VirtualHost = section["virtualHost"] ?? "/",
 					UserName = section["userName"] ?? "guest",
 					Password = section["password"] ?? "guest",
 				};
