@@ -25,6 +25,8 @@ builder.Services
 	.AddJob<Job, JobHandler>(configuration.GetSection("facetsCountRecalculationJob"))
 	.ConfigureHttpJsonOptions(options => options.SerializerOptions.Converters.Add(new JsonStringEnumConverter()));
 builder.Services.AddMediatR(typeof(BigQueryClient));
+// The bus emitter is added per event with its exchange (EmitEventToBus); the scan also adds it as a handler of every notification.
+builder.Services.Remove(builder.Services.Single(service => service.ImplementationType == typeof(Core.RabbitMqTransport.MediatR.BusEmitter<>)));
 
 var app = builder.Build();
 

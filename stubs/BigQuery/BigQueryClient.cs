@@ -79,6 +79,7 @@ public sealed class BigQueryClient(string connectionString)
 	static readonly Regex IsDml = new(@"^\s*(update|insert|delete|merge)\b", RegexOptions.IgnoreCase);
 	static readonly Regex InUnnest = new(@"\bin\s+unnest\s*\(", RegexOptions.IgnoreCase);
 	static readonly Regex ArrayLength = new(@"\barray_length\s*\(", RegexOptions.IgnoreCase);
+	static readonly Regex SortDirection = new(@"\b(asc|desc)\b(?!\s+nulls\b)", RegexOptions.IgnoreCase);
 	static readonly Regex UpdateSet = new(@"^(\s*update\s+\S+(?:\s+(?!set\b)\w+)?\s+set\b)(.*?)(?=\bfrom\b|\bwhere\b|$)",
 		RegexOptions.IgnoreCase | RegexOptions.Singleline);
 	static readonly Regex QualifiedTarget = new(@"(^|,)(\s*)\w+\.(\w+\s*=)");
@@ -87,7 +88,8 @@ public sealed class BigQueryClient(string connectionString)
 
 	/// <summary>
 	/// Rewrites the BigQuery forms the code uses: 'x\'y' to E'x\'y', `t` to "t", x in unnest(a) to
-	/// x = any(a), array_length(a) to cardinality(a), update's set t.col to set col, and create or
+	/// x = any(a), array_length(a) to cardinality(a), asc/desc to BigQuery's null order (nulls first
+	/// in asc, last in desc), update's set t.col to set col, and create or
 	/// replace table T as Q to Q kept aside, T dropped, T created from it (so Q may read T).
 	/// </summary>
 	internal static string ToPostgres(string sql)
@@ -112,5 +114,7 @@ public sealed class BigQueryClient(string connectionString)
 	}
 
 	static string RewriteCode(string code) =>
-		ArrayLength.Replace(InUnnest.Replace(code.Replace('`', '"'), "= any("), "cardinality(");
+		SortDirection.Replace(
+			ArrayLength.Replace(InUnnest.Replace(code.Replace('`', '"'), "= any("), "cardinality("),
+			m => m.Value + (m.Value.Equals("asc", StringComparison.OrdinalIgnoreCase) ? " nulls first" : " nulls last"));
 }

@@ -1,5 +1,5 @@
 // Stand-in for the Khaos.Avalanche streaming library: batches, flattening and a batch sink run.
-using System.Runtime.CompilerServices;
+using Core.AsyncEnumerableExtensions;
 
 namespace Khaos.Avalanche;
 
@@ -7,22 +7,8 @@ public static class EnumerableExtensions
 {
 	public static IEnumerable<T[]> Batch<T>(this IEnumerable<T> source, int size) => source.Chunk(size);
 
-	public static async IAsyncEnumerable<IReadOnlyList<T>> Batch<T>(this IAsyncEnumerable<T> source, int size = 500,
-		[EnumeratorCancellation] CancellationToken cancellationToken = default)
-	{
-		var batch = new List<T>(size);
-		await foreach (var item in source.WithCancellation(cancellationToken))
-		{
-			batch.Add(item);
-			if (batch.Count < size)
-				continue;
-			yield return batch;
-			batch = new List<T>(size);
-		}
-
-		if (batch.Count > 0)
-			yield return batch;
-	}
+	public static IAsyncEnumerable<IReadOnlyList<T>> Batch<T>(this IAsyncEnumerable<T> source, int size = 500,
+		CancellationToken cancellationToken = default) => source.BatchAsync(size, cancellationToken);
 
 	public static IEnumerable<T> Flatten<T>(this IEnumerable<IEnumerable<T>> source) => source.SelectMany(items => items);
 

@@ -23,11 +23,12 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
 
     /// <summary>
     /// An Update reports only what differs between the old and new definition. Any other change
-    /// type reports every value of the new definition, tagged with that change type.
+    /// type, and an Update with no old definition, reports every value of the new definition,
+    /// tagged with that change type.
     /// </summary>
     protected override async Task Handle(Command request, CancellationToken cancellationToken)
     {
-        if (request.ChangeType == ChangeType.Update)
+        if (request.ChangeType == ChangeType.Update && request.OldDefinition is not null)
         {
             // If any group in features, cuts or words was added, removed or replaced, positional
             // diffing can't be trusted for any of them. All three then report the union of old and

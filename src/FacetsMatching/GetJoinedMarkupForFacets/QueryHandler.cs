@@ -63,10 +63,10 @@ public sealed class QueryHandler : IRequestHandler<MediatrQuery, IReadOnlyCollec
             join classInfo in classInfos on facet.Id equals classInfo.FacetId
             select (facet.Id, classInfo.ExpertlyAssignedClassId, classInfo.AutomaticallyPredictedClassId);
 
-        // When SkipPrediction is set, the predictor is not called and this list is empty. The
-        // inner join below then yields no markup for any facet.
+        // When SkipPrediction is set, the predictor is not called and each facet gets an empty
+        // markup, so the join below keeps every facet with its stored classes.
         var expertlyPredictedClasses = request.SkipPrediction
-            ? ImmutableArray<FacetWithCutsFeaturesCoverageAndClasses>.Empty
+            ? facets.Select(f => new FacetWithCutsFeaturesCoverageAndClasses(f.Id, ImmutableDictionary<string, FacetWithCutsFeaturesCoverageAndClasses.CutInfo>.Empty, ImmutableArray<string>.Empty, 0, null, null, null)).ToImmutableArray()
             : await GetExpertPredictorClasses(
                 request.LocalityId,
                 request.LanguageId,

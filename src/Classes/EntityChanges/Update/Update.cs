@@ -95,7 +95,7 @@ public sealed class CommandHandler(
 
         await _dbContext.SaveChangesAsync(cancellationToken);
 
-        if (parentChanged)
+        if (parentChanged && theEntity.FacetSearches.Any())
         {
             // CancellationToken.None means publishing and auditing still run once the change is
             // saved, even if the request is cancelled.

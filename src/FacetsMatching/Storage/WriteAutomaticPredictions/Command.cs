@@ -20,10 +20,9 @@ public record Command(
             RuleFor(x => x.Predictions)
                 .MustAsync(async (predictions, cancellationToken) =>
                 {
-                    // Duplicates are kept, so two predictions with the same class make Length 2
-                    // against a count of 1, and validation fails.
                     var requestedClassIds = predictions
                         .Select(p => p.AutomaticClassId)
+                        .Distinct()
                         .ToImmutableArray();
                     var foundClassCount = await dbContext.Classes
                         .CountAsync(c => requestedClassIds.Contains(c.Id), cancellationToken);

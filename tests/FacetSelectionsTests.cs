@@ -1,0 +1,499 @@
+using System.Globalization;
+using System.Text;
+using System.Text.Json;
+using Google.Cloud.BigQuery.V2;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Platform.Products.FacetClassifier.Storage;
+using RabbitMQ.Client;
+
+namespace Platform.Products.FacetClassifier.Tests;
+
+[Collection(nameof(App))]
+public sealed class FacetSelectionsTests(App app)
+{
+	record Facet(Guid Id, string Name)
+	{
+		public string[] Words { get; init; } = [];
+		public string[] Cuts { get; init; } = [];
+		public string[] Features { get; init; } = [];
+		public Guid? ClassId, AutomaticClassId, BrandId;
+		public decimal? DecisionValue;
+		public double MarkupPercent;
+		public string Language = "en", Locality = "ru";
+		public Guid[] TagIds = [];
+	}
+
+	const string Create = "FacetSelections.Changes.Create.Command", Update = "FacetSelections.Changes.Update.Command", GetById = "FacetSelections.Get.GetById.Query",
+		Bind = "Classes.FacetSelectionBinding.Bind.Command", Unbind = "Classes.FacetSelectionBinding.Unbind.Command";
+
+	IConfiguration Config => app.Services.GetRequiredService<IConfiguration>();
+	string Dataset => Config["bigQuery:datasetName"];
+
+	async Task<List<BigQueryRow>> Warehouse(string sql) =>
+		await (await app.Services.GetRequiredService<BigQueryClient>().ExecuteQueryAsync(sql, [])).GetRowsAsync().ToListAsync();
+
+	async Task<T> Db<T>(Func<FacetClassifierDbContext, Task<T>> read)
+	{
+		using var scope = app.Services.CreateScope();
+		return await read(scope.ServiceProvider.GetRequiredService<FacetClassifierDbContext>());
+	}
+
+	Task Sql(string sql) => Db(db => db.Database.ExecuteSqlRawAsync(sql));
+
+	Task<Storage.Classes.Class> ClassRow(Guid id) => Db(db => db.Classes.AsNoTracking().SingleAsync(c => c.Id == id));
+
+	static string Lit(object value) => value switch
+	{
+		null => "null",
+		Guid id => $"'{id:N}'",
+		string text => $"'{text}'",
+		string[] texts => $"array[{string.Join(", ", texts.Select(Lit))}]::text[]",
+		Guid[] ids => Lit(ids.Select(id => id.ToString("N")).ToArray()),
+		IFormattable number => number.ToString(null, CultureInfo.InvariantCulture),
+		_ => throw new ArgumentException(value.ToString()),
+	};
+
+	async Task Insert(params Facet[] facets)
+	{
+		foreach (var f in facets)
+			await Warehouse(
+				$"insert into {Dataset}.facets (id, name, locality_id, language_id, words, cuts, features, cuts_markup_percent, class_id, " +
+				"automatic_class_id, automatic_class_decision_value, legacy_brand_id, legacy_tag_ids) values (" +
+				string.Join(", ", new object[]
+				{
+					f.Id, f.Name, f.Locality, f.Language, f.Words, f.Cuts, f.Features, f.MarkupPercent, f.ClassId,
+					f.AutomaticClassId, f.DecisionValue, f.BrandId, f.TagIds,
+				}.Select(Lit)) + ")");
+	}
+
+	static string Token() => "t" + Guid.NewGuid().ToString("N")[..12];
+
+	async Task<Guid> NewClass(string name, Guid? parentId = null, Guid? brandId = null) =>
+		(await Ok("Classes.EntityChanges.Create.Command", new { localityId = "ru", changes = new { name = $"{name} {Token()}", parentId, brandId } })).GetGuid();
+
+	static object[] IdDtos<T>(params T[] ids) => ids.Select(id => (object)new { id }).ToArray();
+
+	static object Group(params string[] ids) => new { isExcluded = false, query = IdDtos(ids) };
+
+	static object ByFeatures(params string[] features) => new { featuresQuery = new[] { Group(features) } };
+
+	static object Selection(object filters, string[] active = null, Guid? parentId = null) =>
+		new { parentId, features = new { active = IdDtos(active ?? []), discarded = Array.Empty<object>() }, filters };
+
+	static async Task<T> Eventually<T>(Func<Task<T>> read, Func<T, bool> done)
+	{
+		var until = DateTime.UtcNow.AddSeconds(20);
+		var value = await read();
+		while (!done(value) && DateTime.UtcNow < until)
+		{
+			await Task.Delay(200);
+			value = await read();
+		}
+		return value;
+	}
+
+	async Task<JsonElement> Ok(string name, object body)
+	{
+		var (status, answer) = await app.Post(name, body);
+		Assert.True(status == 200, $"{name}: {status} {answer}");
+		return answer;
+	}
+
+	async Task<(int, string)> Error(string name, object body)
+	{
+		var (status, errors) = await app.Post(name, body);
+		return (status, string.Join(",", errors.EnumerateArray().Select(e => e.GetString())));
+	}
+
+	async Task<string> Status(Guid id) => (await Ok(GetById, new { id })).GetProperty("status").GetString();
+
+	async Task<JsonElement> WhenReady(Guid id)
+	{
+		Assert.Equal("Ready", await Eventually(() => Status(id), status => status == "Ready"));
+		return await Ok(GetById, new { id });
+	}
+
+	async Task<Guid> CreateReady(object selection)
+	{
+		var id = (await Ok(Create, new { selection })).GetGuid();
+		await WhenReady(id);
+		return id;
+	}
+
+	async Task<string[]> Column(Guid id, string table, string column) =>
+		(await Warehouse($"select {column} from {Dataset}.facet_selection_{id:N}_{table} order by 1")).Select(row => row[column]?.ToString()).ToArray();
+
+	/// <summary>"total: the items' property values".</summary>
+	static string Show(JsonElement page, string property = "name") =>
+		$"{page.GetProperty("totalCount")}: {string.Join(" ", page.GetProperty("items").EnumerateArray().Select(i => i.GetProperty(property).ToString()))}";
+
+	Task<IConnection> Bus() => new ConnectionFactory
+	{
+		HostName = Config["rabbitMq:hostName"] ?? "localhost", Port = Config.GetValue("rabbitMq:port", 5672), VirtualHost = Config["rabbitMq:virtualHost"] ?? "/",
+		UserName = Config["rabbitMq:userName"] ?? "guest", Password = Config["rabbitMq:password"] ?? "guest",
+	}.CreateConnectionAsync();
+
+	/// <summary>A temporary queue bound to the exchange named at <paramref name="key"/>; EventOf waits for the message of an id.</summary>
+	async Task<(IAsyncDisposable Connection, Func<Guid, Task<JsonElement>> EventOf)> Watch(string key)
+	{
+		var connection = await Bus();
+		var channel = await connection.CreateChannelAsync();
+		await channel.ExchangeDeclareAsync(Config[key], ExchangeType.Fanout, durable: true);
+		var queue = (await channel.QueueDeclareAsync()).QueueName;
+		await channel.QueueBindAsync(queue, Config[key], string.Empty);
+		var seen = new List<JsonElement>();
+		return (connection, async id => (await Eventually(async () =>
+		{
+			while (await channel.BasicGetAsync(queue, true) is { } message)
+				seen.Add(JsonDocument.Parse(message.Body).RootElement.Clone());
+			return seen;
+		}, _ => seen.Any(e => e.GetProperty("id").GetGuid() == id))).Single(e => e.GetProperty("id").GetGuid() == id));
+	}
+
+	async Task Publish(string key, object body)
+	{
+		await using var connection = await Bus();
+		await using var channel = await connection.CreateChannelAsync();
+		await channel.BasicPublishAsync(Config[key], string.Empty, Encoding.UTF8.GetBytes(JsonSerializer.Serialize(body, App.Json)));
+	}
+
+	[Fact]
+	public async Task CreateIsRecalculatedFromTheBusAndGetByIdNamesItsFilters()
+	{
+		var t = Token();
+		var (brandId, tagId, f1, f2, f3) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+		await Warehouse($"insert into platforms_view.brand_view values ('{brandId:N}', 'Brand{t}')");
+		await Warehouse($"insert into core_eu_view.tag_view values ('{tagId:N}', 'Tag{t}')");
+		var classId = await NewClass("Shoes", brandId: brandId);
+		await Insert(
+			new Facet(f1, $"Red{t}") { Words = [$"red{t}", $"shoe{t}"], Features = [$"red{t}", $"big{t}"], ClassId = classId, BrandId = brandId, TagIds = [tagId] },
+			new Facet(f2, $"Blue{t}") { Words = [$"shoe{t}"], Features = [$"blue{t}"], ClassId = classId, BrandId = brandId },
+			new Facet(f3, $"Hat{t}") { Features = [$"red{t}"] });
+		var (connection, eventOf) = await Watch("facetSelectionChangedEvent:publisher:exchange");
+		await using var _ = connection;
+
+		var id = (await Ok(Create, new
+		{
+			selection = Selection(new
+			{
+				featuresQuery = new[] { Group($"red{t}", $"blue{t}") }, brands = IdDtos(brandId), classes = IdDtos(classId), facets = IdDtos(f1, f2, f3),
+			}, active: [$"red{t}"])
+		})).GetGuid();
+
+		Assert.Equal(JsonValueKind.Null, (await eventOf(id)).GetProperty("previous").ValueKind);
+		var filters = (await WhenReady(id)).GetProperty("filters");
+		Assert.Equal($"Brand{t}", filters.GetProperty("brands")[0].GetProperty("name").GetString());
+		Assert.StartsWith("Shoes ", filters.GetProperty("classes")[0].GetProperty("name").GetString());
+		Assert.Equal([$"Red{t}", $"Blue{t}", $"Hat{t}"], filters.GetProperty("facets").EnumerateArray().Select(f => f.GetProperty("name").GetString()));
+		Assert.Equal(new[] { $"{f1:N}", $"{f2:N}" }.Order(), await Column(id, "facets", "id"));
+		Assert.Equal([$"big{t}"], await Column(id, "excluded_features", "feature"));
+		Assert.Equal([$"red{t}", $"shoe{t}"], await Column(id, "words", "word"));
+		Assert.Equal([$"blue{t}", $"red{t}"], await Column(id, "features", "feature"));
+		Assert.Equal(["False", "True"], await Column(id, "words_exact_features", "is_exact_feature"));
+		Assert.Equal([$"Brand{t}"], await Column(id, "legacy_brands", "name"));
+		Assert.Equal([$"Tag{t}", null], await Column(id, "legacy_tags", "name"));
+	}
+
+	[Fact]
+	public async Task UpdateSendsThePreviousDefinitionAndIsRecalculated()
+	{
+		var t = Token();
+		var (f1, f2) = (Guid.NewGuid(), Guid.NewGuid());
+		await Insert(new Facet(f1, $"One{t}") { Features = [$"red{t}"] }, new Facet(f2, $"Two{t}") { Features = [$"blue{t}"] });
+		var id = await CreateReady(Selection(ByFeatures($"red{t}", $"blue{t}")));
+		var (connection, eventOf) = await Watch("facetSelectionChangedEvent:publisher:exchange");
+		await using var _ = connection;
+
+		await Ok(Update, new { id, selection = Selection(ByFeatures($"blue{t}")) });
+
+		var previous = (await eventOf(id)).GetProperty("previous").GetProperty("filters").GetProperty("featuresQuery")[0].GetProperty("query");
+		Assert.Equal([$"red{t}", $"blue{t}"], previous.EnumerateArray().Select(e => e.GetString()));
+		await WhenReady(id);
+		Assert.Equal([$"{f2:N}"], await Column(id, "facets", "id"));
+	}
+
+	[Fact]
+	public async Task DeleteStaleDeletesOnlyUnboundSelectionsNotUpdatedForTooLong()
+	{
+		var t = Token();
+		await Insert(new Facet(Guid.NewGuid(), $"One{t}") { Features = [t] });
+		var selection = Selection(ByFeatures(t));
+		var (stale, fresh, bound) = (await CreateReady(selection), await CreateReady(selection), await CreateReady(selection));
+		var days = (Config.GetValue<TimeSpan>("facetSelections:staleAfter") + TimeSpan.FromDays(1)).TotalDays;
+		await Sql($"update facet_selection set updated_at = now() - interval '{days} days' where id in ('{stale}', '{bound}')");
+		await Sql($"update facet_selection set bound_class_id = '{Guid.NewGuid()}', status = 3 where id = '{bound}'");
+
+		await Publish("shouldDeleteStaleFacetSelectionsEvent:consumer:exchange", new { });
+
+		var left = await Eventually(
+			() => Db(db => db.FacetSelections.Where(s => s.Id == stale || s.Id == fresh || s.Id == bound).Select(s => s.Id).ToListAsync()),
+			ids => !ids.Contains(stale));
+		Assert.Equal(new[] { fresh, bound }.Order(), left.Order());
+		var tables = (await Warehouse($"select table_name from information_schema.tables where table_schema = '{Dataset}'"))
+			.Select(r => (string)r["table_name"]).ToArray();
+		Assert.DoesNotContain(tables, n => n.Contains($"{stale:N}"));
+		Assert.Equal(7, tables.Count(n => n.Contains($"{fresh:N}")));
+	}
+
+	[Fact]
+	public async Task WordsPageAndSuggestions()
+	{
+		var t = Token();
+		var (a, b, c) = ($"{t}a", $"{t}b", $"{t}c");
+		await Insert(
+			new Facet(Guid.NewGuid(), $"One {t}") { Words = [a, b, c], Features = [a] },
+			new Facet(Guid.NewGuid(), $"Two {t}") { Words = [a, b], Features = [a] },
+			new Facet(Guid.NewGuid(), $"Three {t}") { Words = [a], Features = [a] });
+		var id = await CreateReady(Selection(ByFeatures(a)));
+		const string words = "Words.GetPage.Query";
+
+		var page = await Ok(words, new { facetSelectionId = id, sortBy = "IndexedFacets", sortDirection = "Desc" });
+		Assert.Equal($"3: {a} {b} {c}", Show(page));
+		Assert.Equal("3: 3 2 1", Show(page, "facetsCount"));
+		Assert.Equal("3: True False False", Show(page, "isExactFeature"));
+		Assert.Equal($"3: {c} {b} {a}", Show(await Ok(words, new { facetSelectionId = id, sortBy = "IndexedFacets", sortDirection = "Asc" })));
+		Assert.Equal($"3: {a} {b} {c}", Show(await Ok(words, new { facetSelectionId = id, sortBy = "IsExactFeature", sortDirection = "Desc" })));
+		Assert.Equal($"3: {b} {c} {a}", Show(await Ok(words, new { facetSelectionId = id, sortBy = "IsExactFeature", sortDirection = "Asc" })));
+		Assert.Equal($"3: {b}", Show(await Ok(words, new { facetSelectionId = id, sortDirection = "Desc", page = 1, pageCount = 1 })));
+		Assert.Equal($"1: {c}", Show(await Ok(words, new { facetSelectionId = id, nameContains = c })));
+
+		const string suggestions = "Words.GetSuggestions.Query";
+		Assert.Equal($"100: {a} {b} {c}", Show(await Ok(suggestions, new { languageId = "en", name = t })));
+		Assert.Equal($"100: {c}", Show(await Ok(suggestions, new { languageId = "en", name = t, page = 1, pageCount = 2 })));
+		Assert.Equal("100: ", Show(await Ok(suggestions, new { languageId = "de", name = t })));
+	}
+
+	[Fact]
+	public async Task FeaturesSlowPage()
+	{
+		var t = Token();
+		var (p, q, r) = ($"{t}p", $"{t}q", $"{t}r");
+		await Insert(
+			new Facet(Guid.NewGuid(), $"One {t}") { Features = [p, q], Words = [p] },
+			new Facet(Guid.NewGuid(), $"Two {t}") { Features = [p, q, r] },
+			new Facet(Guid.NewGuid(), $"Three {t}") { Features = [q], Words = [q] });
+		var id = await CreateReady(Selection(ByFeatures(p, q), active: [r]));
+		const string features = "Features.Slow.GetPage.Query";
+
+		var page = await Ok(features, new { facetSelectionId = id, sortBy = "CommonFacetCount", sortDirection = "Desc" });
+		Assert.Equal($"3: {q} {p} {r}", Show(page));
+		Assert.Equal("3: 3 2 1", Show(page, "facetsCount"));
+		Assert.Equal("3: True True False", Show(page, "isExactWord"));
+		Assert.Equal($"3: {r} {p} {q}", Show(await Ok(features, new { facetSelectionId = id, sortBy = "CommonFacetCount", sortDirection = "Asc" })));
+		page = await Ok(features, new { facetSelectionId = id, sortBy = "IsExactWord", sortDirection = "Desc" });
+		Assert.Equal($"3: {p} {q} {r}", Show(page));
+		Assert.Equal("3: 1 1 0", Show(page, "facetsCount"));
+		Assert.Equal($"3: {r} {p} {q}", Show(await Ok(features, new { facetSelectionId = id, sortBy = "IsExactWord", sortDirection = "Asc" })));
+		Assert.Equal($"3: {r}", Show(await Ok(features, new { facetSelectionId = id, sortDirection = "Desc", page = 1, pageCount = 2 })));
+		Assert.Equal($"1: {q}", Show(await Ok(features, new { facetSelectionId = id, nameContains = q })));
+	}
+
+	[Fact]
+	public async Task LegacyBrandsAndTagsPages()
+	{
+		var t = Token();
+		var (acme, bolt, sale, fresh) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+		await Warehouse($"insert into platforms_view.brand_view values ('{acme:N}', 'Acme{t}'), ('{bolt:N}', 'Bolt{t}')");
+		await Warehouse($"insert into core_eu_view.tag_view values ('{sale:N}', 'Sale{t}'), ('{fresh:N}', 'New{t}')");
+		await Insert(
+			new Facet(Guid.NewGuid(), $"One {t}") { Features = [t], BrandId = acme, TagIds = [sale] },
+			new Facet(Guid.NewGuid(), $"Two {t}") { Features = [t], BrandId = acme, TagIds = [sale, fresh] },
+			new Facet(Guid.NewGuid(), $"Three {t}") { Features = [t], BrandId = bolt });
+		var id = await CreateReady(Selection(ByFeatures(t)));
+		const string brands = "LegacyBrands.GetPage.Query", tags = "LegacyTags.GetPage.Query";
+
+		var page = await Ok(brands, new { facetSelectionId = id, sortBy = "Name", sortDirection = "Desc" });
+		Assert.Equal($"2: Bolt{t} Acme{t}", Show(page));
+		Assert.Equal("2: 1 2", Show(page, "facetsCount"));
+		Assert.Equal($"2: Bolt{t}", Show(await Ok(brands, new { facetSelectionId = id, sortBy = "Name", sortDirection = "Asc", page = 1, pageCount = 1 })));
+		Assert.Equal($"1: Acme{t}", Show(await Ok(brands, new { facetSelectionId = id, nameContains = $"Acme{t}" })));
+
+		page = await Ok(tags, new { facetSelectionId = id, nameContains = t, sortBy = "Name", sortDirection = "Asc" });
+		Assert.Equal($"2: New{t} Sale{t}", Show(page));
+		Assert.Equal($"2: {fresh} {sale}", Show(page, "id"));
+		Assert.Equal("2: 1 2", Show(page, "facetsCount"));
+		Assert.Equal($"2: New{t}", Show(await Ok(tags, new { facetSelectionId = id, nameContains = t, sortBy = "Name", sortDirection = "Desc", page = 1, pageCount = 1 })));
+		// Without a name filter the facets with no tag make a row of their own.
+		var all = Show(await Ok(tags, new { facetSelectionId = id }), "id");
+		Assert.True(all.StartsWith("3: ") && all.Contains($"{Guid.Empty}"), all);
+	}
+
+	[Fact]
+	public async Task ClassesOfASelectionFlatAndWithHierarchy()
+	{
+		var t = Token();
+		var root = await NewClass("Root");
+		var mid = await NewClass("Mid", root);
+		var leaf = await NewClass("Leaf", mid);
+		await Insert(
+			new Facet(Guid.NewGuid(), $"One{t}") { Features = [t], ClassId = leaf, AutomaticClassId = mid },
+			new Facet(Guid.NewGuid(), $"Two{t}") { Features = [t], ClassId = leaf },
+			new Facet(Guid.NewGuid(), $"Three{t}") { Features = [t], ClassId = root, AutomaticClassId = leaf });
+		var id = await CreateReady(Selection(ByFeatures(t)));
+		static string Counts(JsonElement page) => string.Join(" ", page.GetProperty("items").EnumerateArray()
+			.Select(i => i.GetProperty("facetsCountFromCurrentSelection")).Select(c => $"{c.GetProperty("expert")}/{c.GetProperty("automatic")}"));
+
+		// Default sort: by the expert count, ascending.
+		var flat = await Ok("Classes.Get.GetByFacetSelections.Query", new { facetSelectionId = id });
+		Assert.Equal($"3: {mid} {root} {leaf}", Show(flat, "id"));
+		Assert.Equal("3: Automatic Expert ExpertAndAutomatic", Show(flat, "type"));
+		Assert.Equal("0/1 1/0 2/1", Counts(flat));
+		Assert.Equal($"3: {leaf} {root} {mid}", Show(await Ok("Classes.Get.GetByFacetSelections.Query", new { facetSelectionId = id, sortDirection = "Desc" }), "id"));
+
+		// Default sort: by created date, ascending; a class three levels deep goes under its parent.
+		var tree = await Ok("Classes.Get.GetByFacetSelectionsWithHierarchy.Query", new { facetSelectionId = id });
+		Assert.Equal($"3: {root} {mid}", Show(tree, "id"));
+		Assert.Equal("1/0 0/1", Counts(tree));
+		var children = tree.GetProperty("items")[1].GetProperty("children");
+		Assert.Equal($"1: {leaf}", Show(children, "id"));
+		Assert.Equal("2/1", Counts(children));
+		tree = await Ok("Classes.Get.GetByFacetSelectionsWithHierarchy.Query", new { facetSelectionId = id, sortBy = "FacetsAutomaticCountFromCurrentSelection", sortDirection = "Desc" });
+		Assert.Equal($"3: {mid} {root}", Show(tree, "id"));
+	}
+
+	[Fact]
+	public async Task BindAndUnbindASelection()
+	{
+		var t = Token();
+		var (other, theClass) = (await NewClass("Other"), await NewClass("Bound"));
+		var (g1, g2, g3) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+		await Insert(
+			new Facet(g1, $"One{t}") { Features = [$"red{t}", $"blue{t}"] },
+			new Facet(g2, $"Two{t}") { Features = [$"red{t}"], ClassId = theClass },
+			new Facet(g3, $"Three{t}") { Features = [$"green{t}"], ClassId = other });
+		var id = await CreateReady(Selection(new { facets = IdDtos(g1, g2, g3) }, active: [$"red{t}", $"purple{t}"]));
+		await Sql($"update class set facets_count = 5 where id = '{theClass}'");
+		var command = new { classId = theClass, facetSelectionId = id };
+
+		Assert.Equal(2, (await Ok(Bind, command)).GetProperty("affectedCount").GetInt32());
+		Assert.Equal(7u, (await ClassRow(theClass)).FacetsCount);
+		Assert.Equal("BoundToClass", await Status(id));
+		Assert.All(await Warehouse($"select class_id from {Dataset}.facets where id in ('{g1:N}', '{g2:N}', '{g3:N}')"),
+			row => Assert.Equal($"{theClass:N}", row["class_id"]));
+		// From the bus: the class's features are the active ones its facets carry; the selection's table gets the class.
+		Assert.Equal([$"red{t}"], (await Eventually(() => ClassRow(theClass), c => c.Features?.Length > 0)).Features);
+		Assert.All(await Eventually(() => Column(id, "facets", "class_id"), c => c.All(v => v != null)), v => Assert.Equal($"{theClass:N}", v));
+
+		Assert.Equal(3, (await Ok(Unbind, command)).GetProperty("affectedCount").GetInt32());
+		Assert.Equal(4u, (await ClassRow(theClass)).FacetsCount);
+		await WhenReady(id);
+		Assert.Empty((await ClassRow(theClass)).Features);
+		Assert.All(await Column(id, "facets", "class_id"), Assert.Null);
+	}
+
+	[Fact]
+	public async Task StatusLifecycle()
+	{
+		var t = Token();
+		var theClass = await NewClass("Lifecycle");
+		await Insert(new Facet(Guid.NewGuid(), $"One{t}") { Features = [t] }, new Facet(Guid.NewGuid(), $"Two{t}") { Features = [t] });
+		var selection = Selection(ByFeatures(t));
+		var id = await CreateReady(selection);
+		var (update, bind) = (new { id, selection }, new { classId = theClass, facetSelectionId = id });
+
+		// InProcess: neither updated nor bound until a recalculation from the bus makes it Ready.
+		await Sql($"update facet_selection set status = 2 where id = '{id}'");
+		Assert.Equal("InProcess", await Status(id));
+		Assert.Equal((400, "notReady"), await Error(Update, update));
+		Assert.Equal((400, "notFound"), await Error(Bind, bind));
+		await Publish("facetSelectionChangedEvent:consumer:exchange", new { id, previous = (object)null });
+		await WhenReady(id);
+
+		// BoundToClass: neither updated nor bound again; unbinding (the count kept at 0 or more) makes it Ready again.
+		await Ok(Bind, bind);
+		Assert.Equal((400, "notReady"), await Error(Update, update));
+		Assert.Equal((400, "notFound"), await Error(Bind, bind));
+		await Sql($"update class set facets_count = 1 where id = '{theClass}'");
+		Assert.Equal(2, (await Ok(Unbind, bind)).GetProperty("affectedCount").GetInt32());
+		Assert.Equal(0u, (await ClassRow(theClass)).FacetsCount);
+		await WhenReady(id);
+		await Ok(Update, update);
+		await WhenReady(id);
+	}
+
+	[Fact]
+	public async Task ValidationMessages()
+	{
+		var t = Token();
+		var enough = ByFeatures(t);
+		Task<(int, string)> Creating(object filters, Guid? parentId = null) => Error(Create, new { selection = Selection(filters, parentId: parentId) });
+		Assert.Equal((400, "missing"), await Creating(null));
+		Assert.Equal((400, "notEnoughFilters"), await Creating(new { facetNamesContains = t }));
+		Assert.Equal((400, "notEnoughFilters"), await Creating(new { featuresQuery = new[] { Group() }, facets = Array.Empty<object>() }));
+		Assert.Equal((400, "notFound"), await Creating(enough, Guid.NewGuid()));
+		Assert.Equal((400, "tooLong"), await Creating(new { featuresQuery = new[] { Group(t) }, localityId = new string('x', 21) }));
+		Assert.Equal((400, "notEnoughFilters"), await Error(Update, new { id = Guid.NewGuid(), selection = Selection(new { classes = Array.Empty<object>() }) }));
+		Assert.Equal(404, (await app.Post(Update, new { id = Guid.NewGuid(), selection = Selection(enough) })).Status);
+		Assert.Equal(404, (await app.Post(GetById, new { id = Guid.NewGuid() })).Status);
+		Assert.Equal((400, "notFound,notFound"), await Error(Bind, new { classId = Guid.NewGuid(), facetSelectionId = Guid.NewGuid() }));
+		Assert.Equal((400, "missing,notFound"), await Error(Unbind, new { classId = await NewClass("Unbind"), facetSelectionId = Guid.Empty }));
+	}
+
+	/// <summary>Recreates a selection's facets table from the filters; the first words of its facets' names.</summary>
+	async Task<string> Recreate(Guid id, object filters, Guid? source = null, string[] active = null)
+	{
+		await Ok("FacetSelections.Changes.RecreateFacetsInBq.Command",
+			new { facetSelectionId = id, filters, features = new { active, discarded = Array.Empty<string>() }, sourceFacetSelectionId = source });
+		return string.Join(" ", (await Column(id, "facets", "name")).Select(name => name.Split(' ')[0]));
+	}
+
+	[Fact]
+	public async Task TheWhereClauseOfEachKindOfFilter()
+	{
+		var t = Token();
+		var brand = Guid.NewGuid();
+		await Warehouse($"insert into platforms_view.brand_view values ('{brand:N}', 'Brand{t}')");
+		var (root, branded) = (await NewClass("Root"), await NewClass("Branded", brandId: brand));
+		var mid = await NewClass("Mid", root);
+		var leaf = await NewClass("Leaf", mid);
+		var (c1, c2, red, big) = ($"c1{t}", $"c2{t}", $"red{t}", $"big{t}");
+		await Sql($"insert into feature (language_id, id) values ('en', '{red}'), ('en', '{big}')");
+		await Sql($"insert into cut (language_id, id) values ('en', '{c1}'), ('en', '{c2}')");
+		await Sql($"insert into cut_feature (language_id, cut_id, feature_id, is_inherited) values ('en', '{c1}', '{red}', false), ('en', '{c2}', '{big}', false)");
+		Facet[] facets =
+		[
+			new(Guid.NewGuid(), $"Alpha {t}") { Words = [t], Cuts = [c1, c2], Features = [red, big], ClassId = leaf, AutomaticClassId = mid, MarkupPercent = 50, DecisionValue = 0.5m },
+			new(Guid.NewGuid(), $"Beta {t}") { Cuts = [c1], Features = [red, $"x{t}"], ClassId = root, MarkupPercent = 80, DecisionValue = 0.9m, Language = "de", Locality = "kz" },
+			new(Guid.NewGuid(), $"Gamma {t}") { Cuts = [c1], Features = [$"blue{t}"], AutomaticClassId = leaf },
+			new(Guid.NewGuid(), $"Delta {t}") { Features = [$"green{t}"], ClassId = branded },
+		];
+		await Insert(facets);
+		var ids = facets.Select(f => f.Id).ToArray();
+		// Every other case narrows the selection of these four facets.
+		var all = Guid.NewGuid();
+		Assert.Equal("Alpha Beta Delta Gamma", await Recreate(all, new { facetIds = ids }, active: []));
+		async Task Is(string expected, object filters, params string[] active) => Assert.Equal(expected, await Recreate(Guid.NewGuid(), filters, all, active));
+		static object Groups(params (bool IsExcluded, string[] Query)[] groups) => groups.Select(g => new { isExcluded = g.IsExcluded, query = g.Query });
+
+		await Is("Alpha Beta Gamma", new { featuresQuery = Groups((false, [red, $"blue{t}"])) });
+		await Is("Alpha Gamma", new { featuresQuery = Groups((false, [red, $"blue{t}"]), (true, [$"x{t}"])) });
+		await Is("Alpha", new { cutsQuery = Groups((false, [c2])) });
+		await Is("Beta Delta Gamma", new { wordsQuery = Groups((true, [t])) });
+
+		// The expert and automatic statuses take the classes two levels down; verified and no status take them as given.
+		await Is("Alpha Beta", new { facetsClassificationStatus = "ExpertlyClassified", classIds = new[] { root } });
+		await Is("Alpha Beta Delta", new { facetsClassificationStatus = "ExpertlyClassified" });
+		await Is("Alpha Gamma", new { facetsClassificationStatus = "AutoclassifiedWithoutExpertValidation", classIds = new[] { mid } });
+		await Is("Beta", new { facetsClassificationStatus = "ExpertlyVerifiedAutoClass", classIds = new[] { root } });
+		await Is("Gamma", new { facetsClassificationStatus = "ExpertlyVerifiedAutoClass" });
+		await Is("Alpha Gamma", new { classIds = new[] { leaf } });
+		await Is("", new { classIds = new[] { root }, facetIds = new[] { ids[0] } });
+
+		await Is("Alpha Beta", new { facetsMarkedUpByCutsPercentMoreThan = 50 });
+		await Is("Delta", new { brandIds = new[] { brand } });
+		await Is("", new { brandIds = new[] { Guid.NewGuid() } });
+		await Is("Alpha", new { facetNamesContains = $"ALPHA {t.ToUpperInvariant()}" });
+		await Is("", new { facetNamesContains = @"O'Brien\" });
+		await Is("Beta", new { classAutoclassificationProbabilitiesRange = new { min = 0.6 } });
+		await Is("Alpha", new { classAutoclassificationProbabilitiesRange = new { min = 0.5, max = 0.6 } });
+		await Is("Beta", new { languageId = "de" });
+		await Is("Alpha Delta Gamma", new { localityId = "ru" });
+
+		// Active features keep the facets each of whose cuts has one.
+		await Is("Beta Gamma", new { includeActiveFeatures = true, facetIds = ids }, red);
+		await Is("Alpha Beta Gamma", new { includeActiveFeatures = true, facetIds = ids }, red, big);
+		await Is("Alpha Beta Delta Gamma", new { includeActiveFeatures = false, facetIds = ids }, red);
+	}
+}
