@@ -11,7 +11,7 @@ public sealed class ClassFacetSearchesTests(App app)
 		var root = await app.CreateClass();
 		var child = await app.CreateClass(root);
 		Assert.Equal(200, await Create(root, "en", Definition([Group("red")])));
-		await using var bus = await BusWatch.Start(app, "classFacetSearchCreatedOrUpdatedEvent:publisher");
+		await using var bus = await Bus.Watch(app, "classFacetSearchCreatedOrUpdatedEvent:publisher");
 
 		var definition = Definition([Group("red", "blue"), Excluded("green")], [Group("cut")], [Group("word")], ["g1"]);
 		Assert.Equal(200, await Create(child, "en", definition));
@@ -42,7 +42,7 @@ public sealed class ClassFacetSearchesTests(App app)
 	{
 		var classId = await app.CreateClass();
 		Assert.Equal(200, await Create(classId, "de", Definition([Group("red", "blue")], [Group("cut")], [Group("phone")], ["g1"])));
-		await using var bus = await BusWatch.Start(app, "classFacetSearchCreatedOrUpdatedEvent:publisher");
+		await using var bus = await Bus.Watch(app, "classFacetSearchCreatedOrUpdatedEvent:publisher");
 
 		var (status, _) = await app.Post("ClassFacetSearches.Update.Command", new
 		{
@@ -69,7 +69,7 @@ public sealed class ClassFacetSearchesTests(App app)
 	{
 		var classId = await app.CreateClass();
 		Assert.Equal(200, await Create(classId, "en", Definition([Group("red")], [Group("cut")], [], ["g1"])));
-		await using var bus = await BusWatch.Start(app, "classFacetSearchDeletedEvent:publisher");
+		await using var bus = await Bus.Watch(app, "classFacetSearchDeletedEvent:publisher");
 
 		var (status, _) = await app.Post("ClassFacetSearches.DeleteByKey.Command", new { classId, languageId = "en" });
 		Assert.Equal(200, status);
@@ -154,7 +154,7 @@ public sealed class ClassFacetSearchesTests(App app)
 		var classId = await app.CreateClass();
 		Assert.Equal(200, await Create(classId, "en", Definition([Group("red")])));
 		Assert.Equal(200, await Create(classId, "de", Definition([Group("rot")])));
-		await using var bus = await BusWatch.Start(app, "classFacetSearchCreatedOrUpdatedEvent:publisher");
+		await using var bus = await Bus.Watch(app, "classFacetSearchCreatedOrUpdatedEvent:publisher");
 
 		var (status, _) = await app.Post("ClassFacetSearches.PublishCreatedOrUpdatedEvent.Command", new { classId });
 		Assert.Equal(200, status);

@@ -1,11 +1,7 @@
-using System.Text;
 using System.Text.Json;
 using Core.Job;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Npgsql;
 using Platform.Products.FacetClassifier.Classes.FacetsCountRecalculationJob;
-using RabbitMQ.Client;
 
 namespace Platform.Products.FacetClassifier.Tests;
 
@@ -67,7 +63,7 @@ public sealed class ClassesTests(App app)
 				cutsQuery = Array.Empty<object>(), featuresQuery = new[] { new { query = new[] { "f1", "f2" } } }, gtins = new[] { "g1" } }
 		});
 		Assert.Equal(200, status);
-		await using var bus = await BusWatch.Start(app, "classFacetSearchCreatedOrUpdatedEvent:publisher");
+		await using var bus = await Bus.Watch(app, "classFacetSearchCreatedOrUpdatedEvent:publisher");
 
 		(status, _) = await app.Post("Classes.EntityChanges.Update.Command",
 			new { id = child, changes = new { name = await app.ClassName(child), parentId = second } });
@@ -206,7 +202,7 @@ public sealed class ClassesTests(App app)
 	{
 		var (counted, other) = (await app.CreateClass(), await app.CreateClass());
 		foreach (var classId in new[] { counted, counted, counted, other })
-			await app.Sql($"insert into {app.Config("bigQuery:datasetName")}.facets (id, name, locality_id, language_id, class_id) values ($1, 'facet', 'ru', 'en', $2)",
+			await app.Sql($"insert into {app.Dataset}.facets (id, name, locality_id, language_id, class_id) values ($1, 'facet', 'ru', 'en', $2)",
 				Guid.NewGuid().ToString("N"), classId.ToString("N"));
 
 		using (var scope = app.Services.CreateScope())
@@ -278,15 +274,6 @@ public sealed class ClassesTests(App app)
 /// <summary>Classes, warehouse rows and audit rows for the class tests.</summary>
 internal static class ClassesTestData
 {
-	public static async Task<Guid> CreateClass(this App app, Guid? parentId = null, Guid? brandId = null,
-		string localityId = "ru", string name = null)
-	{
-		var (status, body) = await app.Post("Classes.EntityChanges.Create.Command",
-			new { localityId, changes = new { name = name ?? "class " + Guid.NewGuid().ToString("N"), parentId, brandId } });
-		Assert.Equal(200, status);
-		return body.GetGuid();
-	}
-
 	public static async Task<string> ClassName(this App app, Guid id) =>
 		(await app.Post("Contracts.Classes.Get.GetById.Query", new { id })).Body.GetProperty("name").GetString();
 
@@ -297,83 +284,9 @@ internal static class ClassesTestData
 		return id;
 	}
 
-	public static string Config(this App app, string key) => app.Services.GetRequiredService<IConfiguration>()[key];
-
 	/// <summary>A class's rows in one of the warehouse's audit tables as "value:ChangeType", sorted.</summary>
 	public static async Task<string[]> Audit(this App app, string tableKey, string column, Guid classId) =>
-		(await app.Sql($"select {column} || ':' || change_type from {app.Config("entityChangesAudit:dataset")}.{app.Config("entityChangesAudit:" + tableKey)} where class_id = $1",
+		(await app.Sql($"select {column} || ':' || change_type from {app.Config["entityChangesAudit:dataset"]}.{app.Config["entityChangesAudit:" + tableKey]} where class_id = $1",
 			classId.ToString("N")))
 		.Select(row => (string)row[0]).Order(StringComparer.Ordinal).ToArray();
-
-	public static async Task<List<object[]>> Sql(this App app, string sql, params object[] args)
-	{
-		await using var connection = new NpgsqlConnection(app.Services.GetRequiredService<IConfiguration>().GetConnectionString("FacetClassifier"));
-		await connection.OpenAsync();
-		await using var command = new NpgsqlCommand(sql, connection);
-		foreach (var arg in args)
-			command.Parameters.Add(new NpgsqlParameter { Value = arg });
-
-		var rows = new List<object[]>();
-		await using var reader = await command.ExecuteReaderAsync();
-		while (await reader.ReadAsync())
-		{
-			var row = new object[reader.FieldCount];
-			reader.GetValues(row);
-			rows.Add(row);
-		}
-
-		return rows;
-	}
-}
-
-/// <summary>A queue of its own bound to the exchange a publisher section names, for reading events off the bus.</summary>
-internal sealed class BusWatch(IConnection connection, IChannel channel, string queue) : IAsyncDisposable
-{
-	public static async Task<BusWatch> Start(App app, string publisherSection)
-	{
-		var configuration = app.Services.GetRequiredService<IConfiguration>();
-		var bus = configuration.GetSection("rabbitMq");
-		var exchange = configuration[publisherSection + ":exchange"];
-		var connection = await new ConnectionFactory
-		{
-			HostName = bus["hostName"] ?? "localhost",
-			Port = bus.GetValue("port", 5672),
-			VirtualHost = bus["virtualHost"] ?? "/",
-			UserName = bus["userName"] ?? "guest",
-			Password = bus["password"] ?? "guest",
-		}.CreateConnectionAsync();
-		var channel = await connection.CreateChannelAsync();
-		await channel.ExchangeDeclareAsync(exchange, ExchangeType.Fanout, durable: true);
-		var queue = (await channel.QueueDeclareAsync(string.Empty, durable: false, exclusive: true, autoDelete: true)).QueueName;
-		await channel.QueueBindAsync(queue, exchange, string.Empty);
-		return new BusWatch(connection, channel, queue);
-	}
-
-	/// <summary>The events of <paramref name="classId"/>, waiting until <paramref name="count"/> came or ten seconds passed.</summary>
-	public async Task<List<JsonElement>> Take(Guid classId, int count)
-	{
-		var events = new List<JsonElement>();
-		var until = DateTime.UtcNow.AddSeconds(10);
-		while (events.Count < count && DateTime.UtcNow < until)
-		{
-			if (await channel.BasicGetAsync(queue, autoAck: true) is not { } message)
-			{
-				await Task.Delay(50);
-				continue;
-			}
-
-			var element = JsonDocument.Parse(Encoding.UTF8.GetString(message.Body.Span)).RootElement.Clone();
-			if (element.GetProperty("classId").GetGuid() == classId)
-				events.Add(element);
-		}
-
-		Assert.Equal(count, events.Count);
-		return events;
-	}
-
-	public async ValueTask DisposeAsync()
-	{
-		await channel.DisposeAsync();
-		await connection.DisposeAsync();
-	}
 }

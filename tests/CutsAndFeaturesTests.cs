@@ -1,16 +1,10 @@
 using System.Text.Json;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Npgsql;
-using RabbitMQ.Client;
 
 namespace Platform.Products.FacetClassifier.Tests;
 
 [Collection(nameof(App))]
 public sealed class CutsAndFeaturesTests(App app)
 {
-	IConfiguration Configuration => app.Services.GetRequiredService<IConfiguration>();
-
 	static string Fresh(string prefix) => prefix + Guid.NewGuid().ToString("N")[..12];
 
 	static object Features(params string[] ids) => ids.Select(id => new { id }).ToArray();
@@ -18,129 +12,28 @@ public sealed class CutsAndFeaturesTests(App app)
 	static string[] Ids(JsonElement items) =>
 		items.EnumerateArray().Select(item => item.GetProperty("id").GetString()).ToArray();
 
-	async Task<List<object[]>> Sql(string sql, params object[] parameters)
-	{
-		await using var connection = new NpgsqlConnection(Configuration.GetConnectionString("FacetClassifier"));
-		await connection.OpenAsync();
-		await using var command = new NpgsqlCommand(sql, connection);
-		foreach (var parameter in parameters)
-			command.Parameters.Add(new NpgsqlParameter { Value = parameter });
-		await using var reader = await command.ExecuteReaderAsync();
-		var rows = new List<object[]>();
-		while (await reader.ReadAsync())
-		{
-			var row = new object[reader.FieldCount];
-			reader.GetValues(row);
-			rows.Add(row);
-		}
-		return rows;
-	}
-
 	/// <summary>The audit rows (value, change type) of one language in the features or cuts audit table.</summary>
 	async Task<string[]> Audit(string kind, string languageId)
 	{
-		var table = Configuration[$"entityChangesAudit:{kind}sTable"];
-		var rows = await Sql(
-			$"select {kind}, change_type from {Configuration["entityChangesAudit:dataset"]}.{table} where language_id = $1 order by created_at, {kind}",
+		var table = app.Config[$"entityChangesAudit:{kind}sTable"];
+		var rows = await app.Sql(
+			$"select {kind}, change_type from {app.Config["entityChangesAudit:dataset"]}.{table} where language_id = $1 order by created_at, {kind}",
 			languageId);
 		return rows.Select(row => $"{row[0]} {row[1]}").ToArray();
 	}
 
 	async Task<string[]> Links(string languageId, string cutId) =>
-		(await Sql("select feature_id, is_inherited from cut_feature where language_id = $1 and cut_id = $2 order by feature_id",
+		(await app.Sql("select feature_id, is_inherited from cut_feature where language_id = $1 and cut_id = $2 order by feature_id",
 			languageId, cutId))
 		.Select(row => (bool)row[1] ? $"{row[0]} inherited" : (string)row[0]).ToArray();
 
 	async Task<string[]> StoredFeatures(string languageId) =>
-		(await Sql("select id from feature where language_id = $1 order by id", languageId)).Select(row => (string)row[0]).ToArray();
+		(await app.Sql("select id from feature where language_id = $1 order by id", languageId)).Select(row => (string)row[0]).ToArray();
 
 	async Task CreateFeatures(string languageId, params string[] names)
 	{
 		foreach (var name in names)
 			Assert.Equal(200, (await app.Post("Features.Create.Command", new { languageId, name })).Status);
-	}
-
-	async Task<T> Eventually<T>(Func<Task<T>> read, Func<T, bool> done)
-	{
-		var value = await read();
-		for (var i = 0; i < 100 && !done(value); i++)
-		{
-			await Task.Delay(100);
-			value = await read();
-		}
-		return value;
-	}
-
-	/// <summary>A queue of the test's own, bound to the exchange a configuration key names.</summary>
-	sealed class BusQueue : IAsyncDisposable
-	{
-		IConnection _connection;
-		IChannel _channel;
-		string _queue;
-
-		public static async Task<BusQueue> Bind(IConfiguration configuration, string exchangeKey)
-		{
-			var channel = await Open(configuration);
-			var exchange = configuration[exchangeKey];
-			await channel.Channel.ExchangeDeclareAsync(exchange, ExchangeType.Fanout, durable: true);
-			var queue = await channel.Channel.QueueDeclareAsync();
-			await channel.Channel.QueueBindAsync(queue.QueueName, exchange, string.Empty);
-			channel._queue = queue.QueueName;
-			return channel;
-		}
-
-		public static async Task Publish(IConfiguration configuration, string section, string body)
-		{
-			await using var bus = await Open(configuration);
-			var exchange = configuration[section + ":exchange"];
-			var queue = configuration[section + ":queue"];
-			// The consumer's own queue, declared as it declares it, so the message waits even if it hasn't bound yet.
-			await bus.Channel.ExchangeDeclareAsync(exchange, ExchangeType.Fanout, durable: true);
-			await bus.Channel.QueueDeclareAsync(queue, durable: true, exclusive: false, autoDelete: false);
-			await bus.Channel.QueueBindAsync(queue, exchange, string.Empty);
-			await bus.Channel.BasicPublishAsync(exchange, string.Empty, System.Text.Encoding.UTF8.GetBytes(body));
-		}
-
-		static async Task<BusQueue> Open(IConfiguration configuration)
-		{
-			var section = configuration.GetSection("rabbitMq");
-			var factory = new ConnectionFactory
-			{
-				HostName = section["hostName"] ?? "localhost",
-				Port = section.GetValue("port", 5672),
-				VirtualHost = section["virtualHost"] ?? "/",
-				UserName = section["userName"] ?? "guest",
-				Password = section["password"] ?? "guest",
-			};
-			var connection = await factory.CreateConnectionAsync();
-			return new BusQueue { _connection = connection, _channel = await connection.CreateChannelAsync() };
-		}
-
-		IChannel Channel => _channel;
-
-		/// <summary>The first message on the queue that matches, waiting up to ten seconds.</summary>
-		public async Task<JsonElement?> Next(Func<JsonElement, bool> match)
-		{
-			for (var i = 0; i < 100; i++)
-			{
-				var message = await _channel.BasicGetAsync(_queue, autoAck: true);
-				if (message is null)
-				{
-					await Task.Delay(100);
-					continue;
-				}
-				var json = JsonDocument.Parse(message.Body).RootElement.Clone();
-				if (match(json))
-					return json;
-			}
-			return null;
-		}
-
-		public async ValueTask DisposeAsync()
-		{
-			await _channel.DisposeAsync();
-			await _connection.DisposeAsync();
-		}
 	}
 
 	[Fact]
@@ -226,11 +119,11 @@ public sealed class CutsAndFeaturesTests(App app)
 	[Fact]
 	public async Task SlowSuggestionsComeFromTheWarehouseFacets()
 	{
-		var dataset = Configuration["bigQuery:datasetName"];
+		var dataset = app.Dataset;
 		var languageId = Fresh("l");
 		var prefix = Fresh("s");
 		var ids = new[] { Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N") };
-		await Sql($"insert into {dataset}.facets (id, name, locality_id, language_id, features) values ($1, 'a', 'x', $3, $5), ($2, 'b', 'x', $4, $6)",
+		await app.Sql($"insert into {dataset}.facets (id, name, locality_id, language_id, features) values ($1, 'a', 'x', $3, $5), ($2, 'b', 'x', $4, $6)",
 			ids[0], ids[1], languageId, Fresh("l"), new[] { prefix + "red", prefix + "blue", prefix + "reddish" }, new[] { prefix + "redder" });
 		try
 		{
@@ -243,41 +136,7 @@ public sealed class CutsAndFeaturesTests(App app)
 		}
 		finally
 		{
-			await Sql($"delete from {dataset}.facets where id = any($1)", (object)ids);
-		}
-	}
-
-	[Fact]
-	public async Task SlowPageReadsTheSelectionsFeaturesTableWithItsCount()
-	{
-		var selectionId = Guid.NewGuid();
-		var table = $"{Configuration["bigQuery:datasetName"]}.facet_selection_{selectionId:N}_features";
-		await Sql($"""
-			create table {table} (feature text, facets_count bigint, exact_word_facets_count bigint, is_exact_word boolean);
-			insert into {table} values ('red', 5, 1, true), ('reddish', 3, 3, false), ('blue', 7, 0, false), ('o''red', 1, 1, true)
-			""");
-		try
-		{
-			var (status, body) = await app.Post("Features.Slow.GetPage.Query",
-				new { facetSelectionId = selectionId, page = 1, pageCount = 2, sortBy = "CommonFacetCount", sortDirection = "Asc" });
-			Assert.Equal(200, status);
-			Assert.Equal(4, body.GetProperty("totalCount").GetInt32());
-			Assert.Equal(["red", "blue"], Ids(body.GetProperty("items")));
-			Assert.Equal([5L, 7L], body.GetProperty("items").EnumerateArray().Select(e => e.GetProperty("facetsCount").GetInt64()));
-
-			// The name filter (quotes escaped) narrows the count too; sorted by exact words, the count is the exact words count.
-			(_, body) = await app.Post("Features.Slow.GetPage.Query",
-				new { facetSelectionId = selectionId, nameContains = "'re", sortBy = "IsExactWord", sortDirection = "Desc" });
-			Assert.Equal(1, body.GetProperty("totalCount").GetInt32());
-			(_, body) = await app.Post("Features.Slow.GetPage.Query",
-				new { facetSelectionId = selectionId, nameContains = "red", sortBy = "IsExactWord", sortDirection = "Desc" });
-			Assert.Equal(3, body.GetProperty("totalCount").GetInt32());
-			Assert.Equal(["reddish", "o'red", "red"], Ids(body.GetProperty("items")));
-			Assert.Equal([3L, 1L, 1L], body.GetProperty("items").EnumerateArray().Select(e => e.GetProperty("facetsCount").GetInt64()));
-		}
-		finally
-		{
-			await Sql($"drop table {table}");
+			await app.Sql($"delete from {dataset}.facets where id = any($1)", (object)ids);
 		}
 	}
 
@@ -286,7 +145,7 @@ public sealed class CutsAndFeaturesTests(App app)
 	{
 		var languageId = Fresh("l");
 		await CreateFeatures(languageId, "f1", "f2");
-		await using var bus = await BusQueue.Bind(Configuration, "cutCreatedOrUpdatedEvent:publisher:exchange");
+		await using var bus = await Bus.Watch(app, "cutCreatedOrUpdatedEvent:publisher");
 
 		var (status, body) = await app.Post("Cuts.Create.Command", new { languageId, name = " Big Red ", features = Features("F1", " f2") });
 		Assert.Equal(200, status);
@@ -313,7 +172,7 @@ public sealed class CutsAndFeaturesTests(App app)
 		var languageId = Fresh("l");
 		await CreateFeatures(languageId, "a", "b", "c");
 		await app.Post("Cuts.Create.Command", new { languageId, name = "cut", features = Features("a", "b") });
-		await using var bus = await BusQueue.Bind(Configuration, "cutCreatedOrUpdatedEvent:publisher:exchange");
+		await using var bus = await Bus.Watch(app, "cutCreatedOrUpdatedEvent:publisher");
 
 		var (status, _) = await app.Post("Cuts.Update.Command", new { languageId, id = " CUT", features = Features("B", "c") });
 		Assert.Equal(200, status);
@@ -338,7 +197,7 @@ public sealed class CutsAndFeaturesTests(App app)
 		await CreateFeatures(languageId, "shared", "own");
 		await app.Post("Cuts.Create.Command", new { languageId, name = "kept", features = Features("shared") });
 		await app.Post("Cuts.Create.Command", new { languageId, name = "gone", features = Features("shared", "own") });
-		await using var bus = await BusQueue.Bind(Configuration, "cutDeletedEvent:publisher:exchange");
+		await using var bus = await Bus.Watch(app, "cutDeletedEvent:publisher");
 
 		var (status, _) = await app.Post("Cuts.Delete.Command", new { languageId, id = " Gone" });
 		Assert.Equal(200, status);
@@ -384,13 +243,13 @@ public sealed class CutsAndFeaturesTests(App app)
 		await app.Post("Cuts.Create.Command", new { languageId, name = "ab", features = Features("f1") });
 		await app.Post("Cuts.Create.Command", new { languageId, name = "abc", features = Features("f1", "f2") });
 
-		await BusQueue.Publish(Configuration, "shouldUpdateInheritedFeaturesForCuts:consumer", "{}");
+		await Bus.Publish(app, "shouldUpdateInheritedFeaturesForCuts:consumer", new { });
 
-		var links = await Eventually(() => Links(languageId, "ab"), l => l.Length > 1);
+		var links = await App.Eventually(() => Links(languageId, "ab"), l => l.Length > 1);
 		Assert.Equal(["f1", "f2 inherited"], links);
 		Assert.Equal(["f1", "f2"], await Links(languageId, "abc"));
-		Assert.Contains("f2 Update", await Eventually(() => Audit("feature", languageId), a => a.Contains("f2 Update")));
-		Assert.Contains("ab Update", await Eventually(() => Audit("cut", languageId), a => a.Contains("ab Update")));
+		Assert.Contains("f2 Update", await App.Eventually(() => Audit("feature", languageId), a => a.Contains("f2 Update")));
+		Assert.Contains("ab Update", await App.Eventually(() => Audit("cut", languageId), a => a.Contains("ab Update")));
 	}
 
 	[Fact]
@@ -404,10 +263,10 @@ public sealed class CutsAndFeaturesTests(App app)
 		await app.Post("Cuts.Create.Command", new { languageId, name = "pb", features = Features("f4") });
 		await app.Post("Cuts.Create.Command", new { languageId, name = "q", features = Features("f5") });
 
-		await BusQueue.Publish(Configuration, "shouldUpdateInheritedFeaturesForCuts:consumer", "{}");
+		await Bus.Publish(app, "shouldUpdateInheritedFeaturesForCuts:consumer", new { });
 
 		// Every ancestor gets what its descendants have directly and it lacks; siblings and strangers give nothing.
-		Assert.Equal(["f1", "f2 inherited", "f3 inherited", "f4 inherited"], await Eventually(() => Links(languageId, "p"), l => l.Length > 1));
+		Assert.Equal(["f1", "f2 inherited", "f3 inherited", "f4 inherited"], await App.Eventually(() => Links(languageId, "p"), l => l.Length > 1));
 		Assert.Equal(["f1", "f2", "f3 inherited"], await Links(languageId, "pa"));
 		Assert.Equal(["f3"], await Links(languageId, "pab"));
 		Assert.Equal(["f4"], await Links(languageId, "pb"));
@@ -415,9 +274,9 @@ public sealed class CutsAndFeaturesTests(App app)
 
 		// A descendant's changed features replace the inherited ones at the next rebuild.
 		await app.Post("Cuts.Update.Command", new { languageId, id = "pab", features = Features("f5") });
-		await BusQueue.Publish(Configuration, "shouldUpdateInheritedFeaturesForCuts:consumer", "{}");
+		await Bus.Publish(app, "shouldUpdateInheritedFeaturesForCuts:consumer", new { });
 
-		Assert.Equal(["f1", "f2 inherited", "f4 inherited", "f5 inherited"], await Eventually(() => Links(languageId, "p"), l => !l.Contains("f3 inherited")));
+		Assert.Equal(["f1", "f2 inherited", "f4 inherited", "f5 inherited"], await App.Eventually(() => Links(languageId, "p"), l => !l.Contains("f3 inherited")));
 		Assert.Equal(["f1", "f2", "f5 inherited"], await Links(languageId, "pa"));
 	}
 

@@ -1,12 +1,8 @@
-using System.Globalization;
-using System.Text;
 using System.Text.Json;
-using Google.Cloud.BigQuery.V2;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Platform.Products.FacetClassifier.Storage;
-using RabbitMQ.Client;
 
 namespace Platform.Products.FacetClassifier.Tests;
 
@@ -28,50 +24,25 @@ public sealed class FacetSelectionsTests(App app)
 	const string Create = "FacetSelections.Changes.Create.Command", Update = "FacetSelections.Changes.Update.Command", GetById = "FacetSelections.Get.GetById.Query",
 		Bind = "Classes.FacetSelectionBinding.Bind.Command", Unbind = "Classes.FacetSelectionBinding.Unbind.Command";
 
-	IConfiguration Config => app.Services.GetRequiredService<IConfiguration>();
-	string Dataset => Config["bigQuery:datasetName"];
-
-	async Task<List<BigQueryRow>> Warehouse(string sql) =>
-		await (await app.Services.GetRequiredService<BigQueryClient>().ExecuteQueryAsync(sql, [])).GetRowsAsync().ToListAsync();
-
 	async Task<T> Db<T>(Func<FacetClassifierDbContext, Task<T>> read)
 	{
 		using var scope = app.Services.CreateScope();
 		return await read(scope.ServiceProvider.GetRequiredService<FacetClassifierDbContext>());
 	}
 
-	Task Sql(string sql) => Db(db => db.Database.ExecuteSqlRawAsync(sql));
-
 	Task<Storage.Classes.Class> ClassRow(Guid id) => Db(db => db.Classes.AsNoTracking().SingleAsync(c => c.Id == id));
-
-	static string Lit(object value) => value switch
-	{
-		null => "null",
-		Guid id => $"'{id:N}'",
-		string text => $"'{text}'",
-		string[] texts => $"array[{string.Join(", ", texts.Select(Lit))}]::text[]",
-		Guid[] ids => Lit(ids.Select(id => id.ToString("N")).ToArray()),
-		IFormattable number => number.ToString(null, CultureInfo.InvariantCulture),
-		_ => throw new ArgumentException(value.ToString()),
-	};
 
 	async Task Insert(params Facet[] facets)
 	{
 		foreach (var f in facets)
-			await Warehouse(
-				$"insert into {Dataset}.facets (id, name, locality_id, language_id, words, cuts, features, cuts_markup_percent, class_id, " +
-				"automatic_class_id, automatic_class_decision_value, legacy_brand_id, legacy_tag_ids) values (" +
-				string.Join(", ", new object[]
-				{
-					f.Id, f.Name, f.Locality, f.Language, f.Words, f.Cuts, f.Features, f.MarkupPercent, f.ClassId,
-					f.AutomaticClassId, f.DecisionValue, f.BrandId, f.TagIds,
-				}.Select(Lit)) + ")");
+			await app.InsertFacet(
+				"id, name, locality_id, language_id, words, cuts, features, cuts_markup_percent, class_id, " +
+				"automatic_class_id, automatic_class_decision_value, legacy_brand_id, legacy_tag_ids",
+				f.Id, f.Name, f.Locality, f.Language, f.Words, f.Cuts, f.Features, f.MarkupPercent, f.ClassId,
+				f.AutomaticClassId, f.DecisionValue, f.BrandId, f.TagIds);
 	}
 
 	static string Token() => "t" + Guid.NewGuid().ToString("N")[..12];
-
-	async Task<Guid> NewClass(string name, Guid? parentId = null, Guid? brandId = null) =>
-		(await Ok("Classes.EntityChanges.Create.Command", new { localityId = "ru", changes = new { name = $"{name} {Token()}", parentId, brandId } })).GetGuid();
 
 	static object[] IdDtos<T>(params T[] ids) => ids.Select(id => (object)new { id }).ToArray();
 
@@ -81,18 +52,6 @@ public sealed class FacetSelectionsTests(App app)
 
 	static object Selection(object filters, string[] active = null, Guid? parentId = null) =>
 		new { parentId, features = new { active = IdDtos(active ?? []), discarded = Array.Empty<object>() }, filters };
-
-	static async Task<T> Eventually<T>(Func<Task<T>> read, Func<T, bool> done)
-	{
-		var until = DateTime.UtcNow.AddSeconds(20);
-		var value = await read();
-		while (!done(value) && DateTime.UtcNow < until)
-		{
-			await Task.Delay(200);
-			value = await read();
-		}
-		return value;
-	}
 
 	async Task<JsonElement> Ok(string name, object body)
 	{
@@ -111,7 +70,7 @@ public sealed class FacetSelectionsTests(App app)
 
 	async Task<JsonElement> WhenReady(Guid id)
 	{
-		Assert.Equal("Ready", await Eventually(() => Status(id), status => status == "Ready"));
+		Assert.Equal("Ready", await App.Eventually(() => Status(id), status => status == "Ready"));
 		return await Ok(GetById, new { id });
 	}
 
@@ -123,56 +82,25 @@ public sealed class FacetSelectionsTests(App app)
 	}
 
 	async Task<string[]> Column(Guid id, string table, string column) =>
-		(await Warehouse($"select {column} from {Dataset}.facet_selection_{id:N}_{table} order by 1")).Select(row => row[column]?.ToString()).ToArray();
+		(await app.Warehouse($"select {column} from {app.Dataset}.facet_selection_{id:N}_{table} order by 1")).Select(row => row[column]?.ToString()).ToArray();
 
 	/// <summary>"total: the items' property values".</summary>
 	static string Show(JsonElement page, string property = "name") =>
 		$"{page.GetProperty("totalCount")}: {string.Join(" ", page.GetProperty("items").EnumerateArray().Select(i => i.GetProperty(property).ToString()))}";
-
-	Task<IConnection> Bus() => new ConnectionFactory
-	{
-		HostName = Config["rabbitMq:hostName"] ?? "localhost", Port = Config.GetValue("rabbitMq:port", 5672), VirtualHost = Config["rabbitMq:virtualHost"] ?? "/",
-		UserName = Config["rabbitMq:userName"] ?? "guest", Password = Config["rabbitMq:password"] ?? "guest",
-	}.CreateConnectionAsync();
-
-	/// <summary>A temporary queue bound to the exchange named at <paramref name="key"/>; EventOf waits for the message of an id.</summary>
-	async Task<(IAsyncDisposable Connection, Func<Guid, Task<JsonElement>> EventOf)> Watch(string key)
-	{
-		var connection = await Bus();
-		var channel = await connection.CreateChannelAsync();
-		await channel.ExchangeDeclareAsync(Config[key], ExchangeType.Fanout, durable: true);
-		var queue = (await channel.QueueDeclareAsync()).QueueName;
-		await channel.QueueBindAsync(queue, Config[key], string.Empty);
-		var seen = new List<JsonElement>();
-		return (connection, async id => (await Eventually(async () =>
-		{
-			while (await channel.BasicGetAsync(queue, true) is { } message)
-				seen.Add(JsonDocument.Parse(message.Body).RootElement.Clone());
-			return seen;
-		}, _ => seen.Any(e => e.GetProperty("id").GetGuid() == id))).Single(e => e.GetProperty("id").GetGuid() == id));
-	}
-
-	async Task Publish(string key, object body)
-	{
-		await using var connection = await Bus();
-		await using var channel = await connection.CreateChannelAsync();
-		await channel.BasicPublishAsync(Config[key], string.Empty, Encoding.UTF8.GetBytes(JsonSerializer.Serialize(body, App.Json)));
-	}
 
 	[Fact]
 	public async Task CreateIsRecalculatedFromTheBusAndGetByIdNamesItsFilters()
 	{
 		var t = Token();
 		var (brandId, tagId, f1, f2, f3) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
-		await Warehouse($"insert into platforms_view.brand_view values ('{brandId:N}', 'Brand{t}')");
-		await Warehouse($"insert into core_eu_view.tag_view values ('{tagId:N}', 'Tag{t}')");
-		var classId = await NewClass("Shoes", brandId: brandId);
+		await app.Warehouse($"insert into platforms_view.brand_view values ('{brandId:N}', 'Brand{t}')");
+		await app.Warehouse($"insert into core_eu_view.tag_view values ('{tagId:N}', 'Tag{t}')");
+		var classId = await app.NewClass("Shoes", brandId: brandId);
 		await Insert(
 			new Facet(f1, $"Red{t}") { Words = [$"red{t}", $"shoe{t}"], Features = [$"red{t}", $"big{t}"], ClassId = classId, BrandId = brandId, TagIds = [tagId] },
 			new Facet(f2, $"Blue{t}") { Words = [$"shoe{t}"], Features = [$"blue{t}"], ClassId = classId, BrandId = brandId },
 			new Facet(f3, $"Hat{t}") { Features = [$"red{t}"] });
-		var (connection, eventOf) = await Watch("facetSelectionChangedEvent:publisher:exchange");
-		await using var _ = connection;
+		await using var bus = await Bus.Watch(app, "facetSelectionChangedEvent:publisher");
 
 		var id = (await Ok(Create, new
 		{
@@ -182,7 +110,7 @@ public sealed class FacetSelectionsTests(App app)
 			}, active: [$"red{t}"])
 		})).GetGuid();
 
-		Assert.Equal(JsonValueKind.Null, (await eventOf(id)).GetProperty("previous").ValueKind);
+		Assert.Equal(JsonValueKind.Null, (await bus.Take(e => e.GetProperty("id").GetGuid() == id))[0].GetProperty("previous").ValueKind);
 		var filters = (await WhenReady(id)).GetProperty("filters");
 		Assert.Equal($"Brand{t}", filters.GetProperty("brands")[0].GetProperty("name").GetString());
 		Assert.StartsWith("Shoes ", filters.GetProperty("classes")[0].GetProperty("name").GetString());
@@ -203,12 +131,11 @@ public sealed class FacetSelectionsTests(App app)
 		var (f1, f2) = (Guid.NewGuid(), Guid.NewGuid());
 		await Insert(new Facet(f1, $"One{t}") { Features = [$"red{t}"] }, new Facet(f2, $"Two{t}") { Features = [$"blue{t}"] });
 		var id = await CreateReady(Selection(ByFeatures($"red{t}", $"blue{t}")));
-		var (connection, eventOf) = await Watch("facetSelectionChangedEvent:publisher:exchange");
-		await using var _ = connection;
+		await using var bus = await Bus.Watch(app, "facetSelectionChangedEvent:publisher");
 
 		await Ok(Update, new { id, selection = Selection(ByFeatures($"blue{t}")) });
 
-		var previous = (await eventOf(id)).GetProperty("previous").GetProperty("filters").GetProperty("featuresQuery")[0].GetProperty("query");
+		var previous = (await bus.Take(e => e.GetProperty("id").GetGuid() == id))[0].GetProperty("previous").GetProperty("filters").GetProperty("featuresQuery")[0].GetProperty("query");
 		Assert.Equal([$"red{t}", $"blue{t}"], previous.EnumerateArray().Select(e => e.GetString()));
 		await WhenReady(id);
 		Assert.Equal([$"{f2:N}"], await Column(id, "facets", "id"));
@@ -221,17 +148,17 @@ public sealed class FacetSelectionsTests(App app)
 		await Insert(new Facet(Guid.NewGuid(), $"One{t}") { Features = [t] });
 		var selection = Selection(ByFeatures(t));
 		var (stale, fresh, bound) = (await CreateReady(selection), await CreateReady(selection), await CreateReady(selection));
-		var days = (Config.GetValue<TimeSpan>("facetSelections:staleAfter") + TimeSpan.FromDays(1)).TotalDays;
-		await Sql($"update facet_selection set updated_at = now() - interval '{days} days' where id in ('{stale}', '{bound}')");
-		await Sql($"update facet_selection set bound_class_id = '{Guid.NewGuid()}', status = 3 where id = '{bound}'");
+		var days = (app.Config.GetValue<TimeSpan>("facetSelections:staleAfter") + TimeSpan.FromDays(1)).TotalDays;
+		await app.Sql($"update facet_selection set updated_at = now() - interval '{days} days' where id in ('{stale}', '{bound}')");
+		await app.Sql($"update facet_selection set bound_class_id = '{Guid.NewGuid()}', status = 3 where id = '{bound}'");
 
-		await Publish("shouldDeleteStaleFacetSelectionsEvent:consumer:exchange", new { });
+		await Bus.Publish(app, "shouldDeleteStaleFacetSelectionsEvent:consumer", new { });
 
-		var left = await Eventually(
+		var left = await App.Eventually(
 			() => Db(db => db.FacetSelections.Where(s => s.Id == stale || s.Id == fresh || s.Id == bound).Select(s => s.Id).ToListAsync()),
 			ids => !ids.Contains(stale));
 		Assert.Equal(new[] { fresh, bound }.Order(), left.Order());
-		var tables = (await Warehouse($"select table_name from information_schema.tables where table_schema = '{Dataset}'"))
+		var tables = (await app.Warehouse($"select table_name from information_schema.tables where table_schema = '{app.Dataset}'"))
 			.Select(r => (string)r["table_name"]).ToArray();
 		Assert.DoesNotContain(tables, n => n.Contains($"{stale:N}"));
 		Assert.Equal(7, tables.Count(n => n.Contains($"{fresh:N}")));
@@ -295,8 +222,8 @@ public sealed class FacetSelectionsTests(App app)
 	{
 		var t = Token();
 		var (acme, bolt, sale, fresh) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
-		await Warehouse($"insert into platforms_view.brand_view values ('{acme:N}', 'Acme{t}'), ('{bolt:N}', 'Bolt{t}')");
-		await Warehouse($"insert into core_eu_view.tag_view values ('{sale:N}', 'Sale{t}'), ('{fresh:N}', 'New{t}')");
+		await app.Warehouse($"insert into platforms_view.brand_view values ('{acme:N}', 'Acme{t}'), ('{bolt:N}', 'Bolt{t}')");
+		await app.Warehouse($"insert into core_eu_view.tag_view values ('{sale:N}', 'Sale{t}'), ('{fresh:N}', 'New{t}')");
 		await Insert(
 			new Facet(Guid.NewGuid(), $"One {t}") { Features = [t], BrandId = acme, TagIds = [sale] },
 			new Facet(Guid.NewGuid(), $"Two {t}") { Features = [t], BrandId = acme, TagIds = [sale, fresh] },
@@ -324,9 +251,9 @@ public sealed class FacetSelectionsTests(App app)
 	public async Task ClassesOfASelectionFlatAndWithHierarchy()
 	{
 		var t = Token();
-		var root = await NewClass("Root");
-		var mid = await NewClass("Mid", root);
-		var leaf = await NewClass("Leaf", mid);
+		var root = await app.NewClass("Root");
+		var mid = await app.NewClass("Mid", root);
+		var leaf = await app.NewClass("Leaf", mid);
 		await Insert(
 			new Facet(Guid.NewGuid(), $"One{t}") { Features = [t], ClassId = leaf, AutomaticClassId = mid },
 			new Facet(Guid.NewGuid(), $"Two{t}") { Features = [t], ClassId = leaf },
@@ -357,24 +284,24 @@ public sealed class FacetSelectionsTests(App app)
 	public async Task BindAndUnbindASelection()
 	{
 		var t = Token();
-		var (other, theClass) = (await NewClass("Other"), await NewClass("Bound"));
+		var (other, theClass) = (await app.NewClass("Other"), await app.NewClass("Bound"));
 		var (g1, g2, g3) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
 		await Insert(
 			new Facet(g1, $"One{t}") { Features = [$"red{t}", $"blue{t}"] },
 			new Facet(g2, $"Two{t}") { Features = [$"red{t}"], ClassId = theClass },
 			new Facet(g3, $"Three{t}") { Features = [$"green{t}"], ClassId = other });
 		var id = await CreateReady(Selection(new { facets = IdDtos(g1, g2, g3) }, active: [$"red{t}", $"purple{t}"]));
-		await Sql($"update class set facets_count = 5 where id = '{theClass}'");
+		await app.Sql($"update class set facets_count = 5 where id = '{theClass}'");
 		var command = new { classId = theClass, facetSelectionId = id };
 
 		Assert.Equal(2, (await Ok(Bind, command)).GetProperty("affectedCount").GetInt32());
 		Assert.Equal(7u, (await ClassRow(theClass)).FacetsCount);
 		Assert.Equal("BoundToClass", await Status(id));
-		Assert.All(await Warehouse($"select class_id from {Dataset}.facets where id in ('{g1:N}', '{g2:N}', '{g3:N}')"),
+		Assert.All(await app.Warehouse($"select class_id from {app.Dataset}.facets where id in ('{g1:N}', '{g2:N}', '{g3:N}')"),
 			row => Assert.Equal($"{theClass:N}", row["class_id"]));
 		// From the bus: the class's features are the active ones its facets carry; the selection's table gets the class.
-		Assert.Equal([$"red{t}"], (await Eventually(() => ClassRow(theClass), c => c.Features?.Length > 0)).Features);
-		Assert.All(await Eventually(() => Column(id, "facets", "class_id"), c => c.All(v => v != null)), v => Assert.Equal($"{theClass:N}", v));
+		Assert.Equal([$"red{t}"], (await App.Eventually(() => ClassRow(theClass), c => c.Features?.Length > 0)).Features);
+		Assert.All(await App.Eventually(() => Column(id, "facets", "class_id"), c => c.All(v => v != null)), v => Assert.Equal($"{theClass:N}", v));
 
 		Assert.Equal(3, (await Ok(Unbind, command)).GetProperty("affectedCount").GetInt32());
 		Assert.Equal(4u, (await ClassRow(theClass)).FacetsCount);
@@ -387,25 +314,25 @@ public sealed class FacetSelectionsTests(App app)
 	public async Task StatusLifecycle()
 	{
 		var t = Token();
-		var theClass = await NewClass("Lifecycle");
+		var theClass = await app.NewClass("Lifecycle");
 		await Insert(new Facet(Guid.NewGuid(), $"One{t}") { Features = [t] }, new Facet(Guid.NewGuid(), $"Two{t}") { Features = [t] });
 		var selection = Selection(ByFeatures(t));
 		var id = await CreateReady(selection);
 		var (update, bind) = (new { id, selection }, new { classId = theClass, facetSelectionId = id });
 
 		// InProcess: neither updated nor bound until a recalculation from the bus makes it Ready.
-		await Sql($"update facet_selection set status = 2 where id = '{id}'");
+		await app.Sql($"update facet_selection set status = 2 where id = '{id}'");
 		Assert.Equal("InProcess", await Status(id));
 		Assert.Equal((400, "notReady"), await Error(Update, update));
 		Assert.Equal((400, "notFound"), await Error(Bind, bind));
-		await Publish("facetSelectionChangedEvent:consumer:exchange", new { id, previous = (object)null });
+		await Bus.Publish(app, "facetSelectionChangedEvent:consumer", new { id, previous = (object)null });
 		await WhenReady(id);
 
 		// BoundToClass: neither updated nor bound again; unbinding (the count kept at 0 or more) makes it Ready again.
 		await Ok(Bind, bind);
 		Assert.Equal((400, "notReady"), await Error(Update, update));
 		Assert.Equal((400, "notFound"), await Error(Bind, bind));
-		await Sql($"update class set facets_count = 1 where id = '{theClass}'");
+		await app.Sql($"update class set facets_count = 1 where id = '{theClass}'");
 		Assert.Equal(2, (await Ok(Unbind, bind)).GetProperty("affectedCount").GetInt32());
 		Assert.Equal(0u, (await ClassRow(theClass)).FacetsCount);
 		await WhenReady(id);
@@ -428,7 +355,7 @@ public sealed class FacetSelectionsTests(App app)
 		Assert.Equal(404, (await app.Post(Update, new { id = Guid.NewGuid(), selection = Selection(enough) })).Status);
 		Assert.Equal(404, (await app.Post(GetById, new { id = Guid.NewGuid() })).Status);
 		Assert.Equal((400, "notFound,notFound"), await Error(Bind, new { classId = Guid.NewGuid(), facetSelectionId = Guid.NewGuid() }));
-		Assert.Equal((400, "missing,notFound"), await Error(Unbind, new { classId = await NewClass("Unbind"), facetSelectionId = Guid.Empty }));
+		Assert.Equal((400, "missing,notFound"), await Error(Unbind, new { classId = await app.NewClass("Unbind"), facetSelectionId = Guid.Empty }));
 	}
 
 	/// <summary>Recreates a selection's facets table from the filters; the first words of its facets' names.</summary>
@@ -444,14 +371,14 @@ public sealed class FacetSelectionsTests(App app)
 	{
 		var t = Token();
 		var brand = Guid.NewGuid();
-		await Warehouse($"insert into platforms_view.brand_view values ('{brand:N}', 'Brand{t}')");
-		var (root, branded) = (await NewClass("Root"), await NewClass("Branded", brandId: brand));
-		var mid = await NewClass("Mid", root);
-		var leaf = await NewClass("Leaf", mid);
+		await app.Warehouse($"insert into platforms_view.brand_view values ('{brand:N}', 'Brand{t}')");
+		var (root, branded) = (await app.NewClass("Root"), await app.NewClass("Branded", brandId: brand));
+		var mid = await app.NewClass("Mid", root);
+		var leaf = await app.NewClass("Leaf", mid);
 		var (c1, c2, red, big) = ($"c1{t}", $"c2{t}", $"red{t}", $"big{t}");
-		await Sql($"insert into feature (language_id, id) values ('en', '{red}'), ('en', '{big}')");
-		await Sql($"insert into cut (language_id, id) values ('en', '{c1}'), ('en', '{c2}')");
-		await Sql($"insert into cut_feature (language_id, cut_id, feature_id, is_inherited) values ('en', '{c1}', '{red}', false), ('en', '{c2}', '{big}', false)");
+		await app.Sql($"insert into feature (language_id, id) values ('en', '{red}'), ('en', '{big}')");
+		await app.Sql($"insert into cut (language_id, id) values ('en', '{c1}'), ('en', '{c2}')");
+		await app.Sql($"insert into cut_feature (language_id, cut_id, feature_id, is_inherited) values ('en', '{c1}', '{red}', false), ('en', '{c2}', '{big}', false)");
 		Facet[] facets =
 		[
 			new(Guid.NewGuid(), $"Alpha {t}") { Words = [t], Cuts = [c1, c2], Features = [red, big], ClassId = leaf, AutomaticClassId = mid, MarkupPercent = 50, DecisionValue = 0.5m },

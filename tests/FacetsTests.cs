@@ -1,8 +1,4 @@
-using System.Globalization;
 using System.Text.Json;
-using Google.Cloud.BigQuery.V2;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Platform.Products.FacetClassifier.Tests;
 
@@ -27,43 +23,14 @@ public sealed class FacetsTests(App app)
 		public Guid[] TagIds { get; init; } = [];
 	}
 
-	string Dataset => app.Services.GetRequiredService<IConfiguration>()["bigQuery:datasetName"];
-
-	async Task<List<BigQueryRow>> Warehouse(string sql) =>
-		await (await app.Services.GetRequiredService<BigQueryClient>().ExecuteQueryAsync(sql, []))
-			.GetRowsAsync().ToListAsync();
-
-	static string Lit(object value) => value switch
-	{
-		null => "null",
-		Guid id => $"'{id:N}'",
-		string text => $"'{text}'",
-		Guid[] ids => $"array[{string.Join(", ", ids.Select(id => $"'{id:N}'"))}]::text[]",
-		IFormattable number => number.ToString(null, CultureInfo.InvariantCulture),
-		_ => throw new ArgumentException(value.ToString()),
-	};
-
 	async Task Insert(params Row[] rows)
 	{
 		foreach (var r in rows)
-			await Warehouse(
-				$"insert into {Dataset}.facets (id, name, locality_id, language_id, gtin, cuts, features, cuts_markup_percent, " +
-				"total_amount_1m, total_amount_3m, total_amount_6m, class_id, automatic_class_id, automatic_class_decision_value, " +
-				"expertly_predicted_first_id, expertly_predicted_second_id, legacy_brand_id, legacy_tag_ids) values (" +
-				string.Join(", ", new object[]
-				{
-					r.Id, r.Name, r.Locality, r.Language, r.Gtin, Array.Empty<Guid>(), Array.Empty<Guid>(), r.MarkupPercent,
-					r.Amount1M, r.Amount3M, r.Amount6M, r.ClassId, r.AutomaticClassId, r.DecisionValue,
-					r.PredictedFirstId, r.PredictedSecondId, r.BrandId, r.TagIds,
-				}.Select(Lit)) + ")");
-	}
-
-	async Task<Guid> NewClass(string name, Guid? parentId = null, Guid? brandId = null)
-	{
-		var (status, body) = await app.Post("Classes.EntityChanges.Create.Command",
-			new { localityId = "ru", changes = new { name = $"{name} {Guid.NewGuid():N}", parentId, brandId } });
-		Assert.Equal(200, status);
-		return body.GetGuid();
+			await app.InsertFacet(
+				"id, name, locality_id, language_id, gtin, cuts, features, cuts_markup_percent, total_amount_1m, total_amount_3m, total_amount_6m, " +
+				"class_id, automatic_class_id, automatic_class_decision_value, expertly_predicted_first_id, expertly_predicted_second_id, legacy_brand_id, legacy_tag_ids",
+				r.Id, r.Name, r.Locality, r.Language, r.Gtin, Array.Empty<Guid>(), Array.Empty<Guid>(), r.MarkupPercent, r.Amount1M, r.Amount3M, r.Amount6M,
+				r.ClassId, r.AutomaticClassId, r.DecisionValue, r.PredictedFirstId, r.PredictedSecondId, r.BrandId, r.TagIds);
 	}
 
 	static string Token() => Guid.NewGuid().ToString("N");
@@ -103,8 +70,8 @@ public sealed class FacetsTests(App app)
 	public async Task PageReadsTheWarehouseOrASelectionsTableWithClassNames()
 	{
 		var token = Token();
-		var root = await NewClass("root");
-		var child = await NewClass("child", root);
+		var root = await app.NewClass("root");
+		var child = await app.NewClass("child", root);
 		Row low = new(Guid.NewGuid(), $"Low {token}") { Amount1M = 1, ClassId = child, AutomaticClassId = root, DecisionValue = 0.25m, PredictedFirstId = root, MarkupPercent = 0.5 };
 		Row high = new(Guid.NewGuid(), $"High {token}") { Amount1M = 9 };
 		await Insert(low, high);
@@ -123,7 +90,7 @@ public sealed class FacetsTests(App app)
 		Assert.StartsWith("root ", classes.GetProperty("expertlyPredicted").GetProperty("first").GetProperty("name").GetString());
 
 		var selectionId = Guid.NewGuid();
-		await Warehouse($"create table {Dataset}.facet_selection_{selectionId:N}_facets as select * from {Dataset}.facets where id = {Lit(high.Id)}");
+		await app.Warehouse($"create table {app.Dataset}.facet_selection_{selectionId:N}_facets as select * from {app.Dataset}.facets where id = {App.Lit(high.Id)}");
 		var (total, ids) = await Page(new { facetSelectionId = selectionId, sortBy = "TotalAmount1M" });
 		Assert.Equal(1u, total);
 		Assert.Equal(new[] { high.Id }, ids);
@@ -132,7 +99,7 @@ public sealed class FacetsTests(App app)
 	[Fact]
 	public async Task PageFromRegularStorageWithDynamicMarkup()
 	{
-		var assigned = await NewClass("assigned");
+		var assigned = await app.NewClass("assigned");
 		Row facet = new(Guid.NewGuid(), $"Red Apple {Token()}") { Amount1M = 7, MarkupPercent = 0.1 };
 		await Insert(facet);
 		var (status, _) = await app.Post("Contracts.Facets.Update.Command", new { id = facet.Id, classes = new { expertlyAssigned = new { id = assigned } } });
@@ -153,7 +120,7 @@ public sealed class FacetsTests(App app)
 	[Fact]
 	public async Task DynamicMarkupNamesTheClasses()
 	{
-		var automatic = await NewClass("automatic");
+		var automatic = await app.NewClass("automatic");
 		var facetId = Guid.NewGuid();
 		var (status, _) = await app.Post("FacetsMatching.Storage.WriteAutomaticPredictions.Command",
 			new { predictions = new[] { new { facetId, automaticClassId = automatic, decisionValue = 0.5m } } });
@@ -172,7 +139,7 @@ public sealed class FacetsTests(App app)
 	[Fact]
 	public async Task UpdateWritesTheExpertClassAndAnAuditRow()
 	{
-		var assigned = await NewClass("assigned");
+		var assigned = await app.NewClass("assigned");
 		Row facet = new(Guid.NewGuid(), $"Facet {Token()}") { Locality = "by", Language = "ru", Gtin = "123" };
 		await Insert(facet);
 
@@ -184,8 +151,8 @@ public sealed class FacetsTests(App app)
 		Assert.Equal(assigned, Assert.Single(body.EnumerateArray()).GetProperty("expertlyAssignedClassId").GetGuid());
 
 		var auditId = Platform.Products.Contracts.FacetId.GetFacetId("by", "ru", facet.Name, "123");
-		var audit = app.Services.GetRequiredService<IConfiguration>()["entityChangesAudit:dataset"];
-		var rows = await Warehouse($"select expertly_assigned_class_id from {audit}.expertly_assigned_class_changes where facet_id = {Lit(auditId)}");
+		var audit = app.Config["entityChangesAudit:dataset"];
+		var rows = await app.Warehouse($"select expertly_assigned_class_id from {audit}.expertly_assigned_class_changes where facet_id = {App.Lit(auditId)}");
 		Assert.Equal(assigned.ToString("N"), (string)Assert.Single(rows)["expertly_assigned_class_id"]);
 
 		(status, _) = await app.Post("Contracts.Facets.Update.Command", new { id = facet.Id, classes = new { expertlyAssigned = new { id = Guid.NewGuid() } } });
@@ -195,8 +162,8 @@ public sealed class FacetsTests(App app)
 	[Fact]
 	public async Task ExpertClassesWrittenAreReadBackForEveryAskedFacet()
 	{
-		var first = await NewClass("first");
-		var second = await NewClass("second");
+		var first = await app.NewClass("first");
+		var second = await app.NewClass("second");
 		Guid written = Guid.NewGuid(), cleared = Guid.NewGuid(), never = Guid.NewGuid();
 
 		var (status, body) = await app.Post("FacetsMatching.Storage.WriteExpertlyAssigned.Command", new
@@ -224,7 +191,7 @@ public sealed class FacetsTests(App app)
 	[Fact]
 	public async Task AutomaticPredictionsAreWrittenOnlyForKnownClasses()
 	{
-		var known = await NewClass("known");
+		var known = await app.NewClass("known");
 		Guid one = Guid.NewGuid(), other = Guid.NewGuid(), rejected = Guid.NewGuid();
 
 		// Two facets predicted into the same class.
@@ -251,7 +218,7 @@ public sealed class FacetsTests(App app)
 	[Fact]
 	public async Task JoinedMarkupWithAndWithoutPredictionAndSnapshot()
 	{
-		var assigned = await NewClass("assigned");
+		var assigned = await app.NewClass("assigned");
 		Guid classified = Guid.NewGuid(), bare = Guid.NewGuid();
 		await app.Post("FacetsMatching.Storage.WriteExpertlyAssigned.Command", new { facetClassInfos = new[] { new { facetId = classified, classId = assigned } } });
 		var facets = new[] { new { id = classified, name = "Blue Plum", gtin = "1" }, new { id = bare, name = "Sweet", gtin = "2" } };
@@ -283,8 +250,8 @@ public sealed class FacetsTests(App app)
 	[Fact]
 	public async Task ResultingClassesWithParentChainsAndFullData()
 	{
-		var root = await NewClass("root");
-		var child = await NewClass("child", root);
+		var root = await app.NewClass("root");
+		var child = await app.NewClass("child", root);
 		Guid classified = Guid.NewGuid(), bare = Guid.NewGuid();
 		await app.Post("FacetsMatching.Storage.WriteExpertlyAssigned.Command", new { facetClassInfos = new[] { new { facetId = classified, classId = child } } });
 		var facets = new[] { new { id = classified, name = "Blue Plum", gtin = "1" }, new { id = bare, name = "Sweet", gtin = "2" } };
@@ -317,7 +284,7 @@ public sealed class FacetsTests(App app)
 	public async Task WhereClauseFiltersTheWarehouseFacets()
 	{
 		var token = Token();
-		var predicted = await NewClass("predicted");
+		var predicted = await app.NewClass("predicted");
 		Guid brand = Guid.NewGuid(), tag = Guid.NewGuid();
 		Row branded = new(Guid.NewGuid(), $"Branded {token}") { BrandId = brand, TagIds = [tag, Guid.NewGuid()], PredictedFirstId = predicted, PredictedSecondId = predicted };
 		Row plain = new(Guid.NewGuid(), $"Plain {token}") { PredictedFirstId = predicted };
@@ -351,7 +318,7 @@ public sealed class FacetsTests(App app)
 	public async Task PageSortsByEachColumnBothWays()
 	{
 		var token = Token();
-		var automatic = await NewClass("automatic");
+		var automatic = await app.NewClass("automatic");
 		Row a = new(Guid.NewGuid(), $"A {token}") { Amount1M = 1, Amount3M = 30, Amount6M = 20, AutomaticClassId = automatic, DecisionValue = 0.2m };
 		Row b = new(Guid.NewGuid(), $"B {token}") { Amount1M = 2, Amount3M = 10, Amount6M = 30, AutomaticClassId = automatic, DecisionValue = 0.9m };
 		Row c = new(Guid.NewGuid(), $"C {token}") { Amount1M = 3, Amount3M = 20, Amount6M = 10 };
@@ -373,12 +340,12 @@ public sealed class FacetsTests(App app)
 	[Fact]
 	public async Task CandidatesThatAreParentsOfOthersOrLoseToABrandAreDropped()
 	{
-		var root = await NewClass("root");
-		var child = await NewClass("child", root);
-		var grandchild = await NewClass("grandchild", child);
-		var other = await NewClass("other");
-		var branded = await NewClass("branded", brandId: Guid.NewGuid());
-		var branded2 = await NewClass("branded2", brandId: Guid.NewGuid());
+		var root = await app.NewClass("root");
+		var child = await app.NewClass("child", root);
+		var grandchild = await app.NewClass("grandchild", child);
+		var other = await app.NewClass("other");
+		var branded = await app.NewClass("branded", brandId: Guid.NewGuid());
+		var branded2 = await app.NewClass("branded2", brandId: Guid.NewGuid());
 		var facets = new (Guid Assigned, Guid? First, Guid? Second, (Guid?, Guid?, Guid?) Expected)[]
 		{
 			(grandchild, root, null, (grandchild, null, null)),
@@ -402,9 +369,9 @@ public sealed class FacetsTests(App app)
 	[Fact]
 	public async Task FinalClassIsTheExpertOneUnlessAPredictionConflicts()
 	{
-		var root = await NewClass("root");
-		var child = await NewClass("child", root);
-		var other = await NewClass("other");
+		var root = await app.NewClass("root");
+		var child = await app.NewClass("child", root);
+		var other = await app.NewClass("other");
 		var facets = new (Guid? Assigned, Guid? First, Guid? Second, Guid? Expected)[]
 		{
 			(child, null, null, child),
