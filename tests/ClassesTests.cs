@@ -108,6 +108,8 @@ public sealed class ClassesTests(App app)
 		// Roots only without a parent or a name; a name searches every level.
 		await Page(new { ids = new[] { parent, a } }, 1, parent);
 		await Page(new { nameContains = tag.ToUpperInvariant() }, 4, a, b, c, parent);
+		var (_, found) = await app.Post("Contracts.Classes.Get.GetPage.Query", new { nameContains = $"{tag} a" });
+		Assert.Equal(parent, found.GetProperty("items")[0].GetProperty("parent").GetProperty("id").GetGuid());
 		await Page(new { nameContains = tag, localityId = "kz" }, 1, parent);
 		await Page(new { nameContains = tag, parentId = parent, ids = new[] { a, c, parent } }, 2, a, c);
 	}
@@ -127,7 +129,7 @@ public sealed class ClassesTests(App app)
 
 		(_, body) = await app.Post("Classes.Get.GetSuggestionsPage.Query", new { name = tag, pageCount = 1 });
 		Assert.Equal(2u, body.GetProperty("totalCount").GetUInt32());
-		Assert.Single(body.GetProperty("items").EnumerateArray());
+		Assert.Equal(child, Assert.Single(body.GetProperty("items").EnumerateArray()).GetProperty("id").GetGuid());
 
 		(_, body) = await app.Post("Classes.Get.GetSuggestionsPage.Query", new { name = "root", localityId = "ru" });
 		Assert.DoesNotContain(body.GetProperty("items").EnumerateArray(), e => e.GetProperty("id").GetGuid() == root);
@@ -258,8 +260,13 @@ public sealed class ClassesTests(App app)
 		await app.CreateClass(await app.CreateClass(top));
 		Assert.Equal(new[] { "maxHierarchyDepth" }, await Move(top, chain[3]));
 		Assert.Empty(await Move(top, chain[2]));
+		// So does every level further down: four levels under the third make seven.
+		var deep = await app.CreateClass();
+		await app.CreateClass(await app.CreateClass(await app.CreateClass(deep)));
+		Assert.Equal(new[] { "maxHierarchyDepth" }, await Move(deep, chain[2]));
 
-		Assert.Equal(new[] { "recursion" }, await Move(chain[0], chain[2]));
+		// The root of a full chain moved under its own descendant breaks both rules.
+		Assert.Equal(new[] { "maxHierarchyDepth", "recursion" }, await Move(chain[0], chain[2]));
 		Assert.Contains("recursion", await Move(chain[1], chain[1]));
 
 		async Task<string[]> Move(Guid id, Guid parentId)

@@ -127,7 +127,7 @@ public sealed class CutsAndFeaturesTests(App app)
 			ids[0], ids[1], languageId, Fresh("l"), new[] { prefix + "red", prefix + "blue", prefix + "reddish" }, new[] { prefix + "redder" });
 		try
 		{
-			var (status, body) = await app.Post("Features.Slow.GetSuggestionsFromBq.Query", new { languageId, nameStartsWith = prefix + "red", offset = 0, limit = 10 });
+			var (status, body) = await app.Post("Features.Slow.GetSuggestionsFromBq.Query", new { languageId, nameStartsWith = (prefix + "red").ToUpperInvariant(), offset = 0, limit = 10 });
 			Assert.Equal(200, status);
 			Assert.Equal([prefix + "red", prefix + "reddish"], body.EnumerateArray().Select(e => e.GetString()));
 

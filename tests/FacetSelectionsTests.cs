@@ -187,7 +187,7 @@ public sealed class FacetSelectionsTests(App app)
 		Assert.Equal($"1: {c}", Show(await Ok(words, new { facetSelectionId = id, nameContains = c })));
 
 		const string suggestions = "Words.GetSuggestions.Query";
-		Assert.Equal($"100: {a} {b} {c}", Show(await Ok(suggestions, new { languageId = "en", name = t })));
+		Assert.Equal($"100: {a} {b} {c}", Show(await Ok(suggestions, new { languageId = "en", name = t.ToUpperInvariant() })));
 		Assert.Equal($"100: {c}", Show(await Ok(suggestions, new { languageId = "en", name = t, page = 1, pageCount = 2 })));
 		Assert.Equal("100: ", Show(await Ok(suggestions, new { languageId = "de", name = t })));
 	}
@@ -203,6 +203,8 @@ public sealed class FacetSelectionsTests(App app)
 			new Facet(Guid.NewGuid(), $"Three {t}") { Features = [q], Words = [q] });
 		var id = await CreateReady(Selection(ByFeatures(p, q), active: [r]));
 		const string features = "Features.Slow.GetPage.Query";
+		// The warehouse keeps rows in no order: an update moves q's row to the end.
+		await app.Warehouse($"update {app.Dataset}.facet_selection_{id:N}_features set facets_count = facets_count where feature = '{q}'");
 
 		var page = await Ok(features, new { facetSelectionId = id, sortBy = "CommonFacetCount", sortDirection = "Desc" });
 		Assert.Equal($"3: {q} {p} {r}", Show(page));
@@ -268,6 +270,7 @@ public sealed class FacetSelectionsTests(App app)
 		Assert.Equal("3: Automatic Expert ExpertAndAutomatic", Show(flat, "type"));
 		Assert.Equal("0/1 1/0 2/1", Counts(flat));
 		Assert.Equal($"3: {leaf} {root} {mid}", Show(await Ok("Classes.Get.GetByFacetSelections.Query", new { facetSelectionId = id, sortDirection = "Desc" }), "id"));
+		Assert.Equal($"3: {leaf}", Show(await Ok("Classes.Get.GetByFacetSelections.Query", new { facetSelectionId = id, sortDirection = "Desc", pageCount = 1 }), "id"));
 
 		// Default sort: by created date, ascending; a class three levels deep goes under its parent.
 		var tree = await Ok("Classes.Get.GetByFacetSelectionsWithHierarchy.Query", new { facetSelectionId = id });
@@ -278,6 +281,8 @@ public sealed class FacetSelectionsTests(App app)
 		Assert.Equal("2/1", Counts(children));
 		tree = await Ok("Classes.Get.GetByFacetSelectionsWithHierarchy.Query", new { facetSelectionId = id, sortBy = "FacetsAutomaticCountFromCurrentSelection", sortDirection = "Desc" });
 		Assert.Equal($"3: {mid} {root}", Show(tree, "id"));
+		tree = await Ok("Classes.Get.GetByFacetSelectionsWithHierarchy.Query", new { facetSelectionId = id, sortBy = "FacetsAutomaticCountFromCurrentSelection", sortDirection = "Desc", page = 1, pageCount = 1 });
+		Assert.Equal($"3: {root}", Show(tree, "id"));
 	}
 
 	[Fact]
@@ -338,6 +343,15 @@ public sealed class FacetSelectionsTests(App app)
 		await WhenReady(id);
 		await Ok(Update, update);
 		await WhenReady(id);
+
+		// Two updates at once: the one that gets the lock second finds the selection no longer Ready.
+		Task<(int Status, JsonElement Body)>[] both;
+		using (await app.Services.GetRequiredService<FacetSelections.Changes.Locker>().TryLock(id))
+		{
+			both = [app.Post(Update, update), app.Post(Update, update)];
+			await Task.Delay(1000);
+		}
+		Assert.Equal([200, 400], (await Task.WhenAll(both)).Select(r => r.Status).Order());
 	}
 
 	[Fact]
@@ -349,6 +363,7 @@ public sealed class FacetSelectionsTests(App app)
 		Assert.Equal((400, "missing"), await Creating(null));
 		Assert.Equal((400, "notEnoughFilters"), await Creating(new { facetNamesContains = t }));
 		Assert.Equal((400, "notEnoughFilters"), await Creating(new { featuresQuery = new[] { Group() }, facets = Array.Empty<object>() }));
+		Assert.Equal((400, "notEnoughFilters"), await Creating(new { featuresQuery = Array.Empty<object>() }));
 		Assert.Equal((400, "notFound"), await Creating(enough, Guid.NewGuid()));
 		Assert.Equal((400, "tooLong"), await Creating(new { featuresQuery = new[] { Group(t) }, localityId = new string('x', 21) }));
 		Assert.Equal((400, "notEnoughFilters"), await Error(Update, new { id = Guid.NewGuid(), selection = Selection(new { classes = Array.Empty<object>() }) }));
@@ -356,6 +371,10 @@ public sealed class FacetSelectionsTests(App app)
 		Assert.Equal(404, (await app.Post(GetById, new { id = Guid.NewGuid() })).Status);
 		Assert.Equal((400, "notFound,notFound"), await Error(Bind, new { classId = Guid.NewGuid(), facetSelectionId = Guid.NewGuid() }));
 		Assert.Equal((400, "missing,notFound"), await Error(Unbind, new { classId = await app.NewClass("Unbind"), facetSelectionId = Guid.Empty }));
+
+		// A class that does not exist selects no facet.
+		var none = await CreateReady(Selection(new { classes = IdDtos(Guid.NewGuid()) }));
+		Assert.Empty(await Column(none, "facets", "id"));
 	}
 
 	/// <summary>Recreates a selection's facets table from the filters; the first words of its facets' names.</summary>

@@ -157,6 +157,8 @@ public sealed class FacetsTests(App app)
 
 		(status, _) = await app.Post("Contracts.Facets.Update.Command", new { id = facet.Id, classes = new { expertlyAssigned = new { id = Guid.NewGuid() } } });
 		Assert.Equal(400, status);
+		(status, _) = await app.Post("Contracts.Facets.Update.Command", new { id = facet.Id, classes = new { expertlyAssigned = (object)null } });
+		Assert.Equal(200, status);
 	}
 
 	[Fact]

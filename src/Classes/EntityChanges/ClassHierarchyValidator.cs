@@ -96,8 +96,8 @@ internal sealed class ClassHierarchyValidator : AbstractValidator<HierarchyNode>
     }
 
     /// <summary>
-    /// Returns 0, 1 (children only) or 2 (some grandchild exists); deeper levels are not counted.
-    /// An empty id yields 0.
+    /// Returns the number of levels below the node among the five loaded: 0 without children, 1
+    /// with children only, 2 when some grandchild exists, and so on. An empty id yields 0.
     /// </summary>
     private async Task<int> GetChildrenDepth(Guid id, CancellationToken cancellationToken)
     {
@@ -125,14 +125,15 @@ internal sealed class ClassHierarchyValidator : AbstractValidator<HierarchyNode>
             {
                 if (child.Children?.Any() is true)
                 {
-                    depth++;
-
-                    break;
+                    depth = Math.Max(depth, 1 + LevelsBelow(child));
                 }
             }
         }
 
         return depth;
+
+        static int LevelsBelow(Storage.Classes.Class node) =>
+            node.Children?.Any() is true ? 1 + node.Children.Max(LevelsBelow) : 0;
     }
 
     /// <summary>

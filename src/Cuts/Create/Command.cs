@@ -16,7 +16,7 @@ public record Command(string LanguageId, string Name, IReadOnlyCollection<IdDto<
             RuleFor(x => x.Features).NotNull().NotEmpty().WithMessage("missing");
             // Each feature id may be at most 100 characters, measured before trimming.
             RuleForEach(x => x.Features).NotNull().NotEmpty().WithMessage("invalid")
-                .Must(x => x.Id.Length <= 100).WithMessage("tooLong");
+                .Must(x => x is null || x.Id?.Length <= 100).WithMessage("tooLong");
         }
     }
     /// <summary>

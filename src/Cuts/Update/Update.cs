@@ -46,7 +46,7 @@ namespace Platform.Products.FacetClassifier.Cuts.Update
                     .NotNull()
                     .NotEmpty()
                     .WithMessage("invalid")
-                    .Must(x => x.Id.Length <= 100)
+                    .Must(x => x is null || x.Id?.Length <= 100)
                     .WithMessage("tooLong");
             }
         }

@@ -77,10 +77,10 @@ public sealed class CommandValidator : AbstractValidator<Contracts.Facets.Update
             .WithMessage("missing");
 
         When(
-            facet => facet.Classes != null,
+            facet => facet.Classes?.ExpertlyAssigned != null,
             () =>
             {
-                // When Classes is given, the assigned class id must be non-empty and match an
+                // When an expertly assigned class is given, its id must be non-empty and match an
                 // existing row in Classes.
                 RuleFor(facet => facet.Classes!.ExpertlyAssigned.Id)
                     .NotEmpty()

@@ -27,8 +27,7 @@ public sealed class QueryHandler : IRequestHandler<Query, IReadOnlyCollection<Re
 		{
 			SortType.IndexedFacets => $"order by w.facets_count {direction}, wef.is_exact_feature desc, word asc",
 			SortType.IsExactFeature => $"order by wef.is_exact_feature {direction}, w.facets_count desc, word asc",
-			_ when direction == "asc" => $"order by w.facets_count {direction}, wef.is_exact_feature desc, word asc",
-			_ => string.Empty,
+			_ => $"order by w.facets_count {direction}, wef.is_exact_feature desc, word asc",
 		};
 
 		var query = @$"

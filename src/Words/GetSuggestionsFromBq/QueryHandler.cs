@@ -20,9 +20,10 @@ public sealed class QueryHandler : IRequestHandler<Query, IReadOnlyCollection<st
 	{
 		var sb = new StringBuilder();
 
-		// The prefix is escaped for quotes, but % and _ inside it still act as LIKE wildcards.
+		// The prefix is escaped for quotes, but % and _ inside it still act as LIKE wildcards. Both
+		// sides are lowercased.
 		if (!string.IsNullOrWhiteSpace(request.NameStartsWith))
-			sb.Append($"(lower(name) like '{request.NameStartsWith.EscapeForBq()}%') and ");
+			sb.Append($"(lower(name) like '{request.NameStartsWith.EscapeForBq().ToLowerInvariant()}%') and ");
 		
 		sb.AddLanguageIdFilter(request.LanguageId);
 		sb.Remove(sb.Length - 5, 5); // remove last " and "

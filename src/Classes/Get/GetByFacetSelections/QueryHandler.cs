@@ -54,9 +54,8 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
         var rawClassesTotalCount = (uint)await rawClassesQuery
             .CountAsync(cancellationToken);
         
+        // Paged after the sort below, which orders by the counts from the selection.
         var rawClasses = await rawClassesQuery
-            .Skip((int)(page * pageCount))
-            .Take((int)pageCount)
             .ToArrayAsync(cancellationToken);
 
         var brandNamesMap = await GetBrandNamesMap(rawClasses, cancellationToken);
@@ -85,7 +84,10 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
         var result = new PageableReadOnlyCollection<ResultElement>
         {
             TotalCount = rawClassesTotalCount,
-            Items = resultElements.ToImmutableArray()
+            Items = resultElements
+                .Skip((int)(page * pageCount))
+                .Take((int)pageCount)
+                .ToImmutableArray()
         };
 
         return result;

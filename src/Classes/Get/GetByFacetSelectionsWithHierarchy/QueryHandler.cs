@@ -66,9 +66,8 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
         var commonInOtherTypesClassesCount = await qClassesInClasses
             .CountAsync(cancellationToken);
         
+        // The top-level rows are paged after the sort below.
         var rawClasses = await qClassesInClasses
-            .Skip((int) (currentPageIndex * pageSize))
-            .Take((int) pageSize)
             .ToArrayAsync(cancellationToken);
         
         var children = new List<ClassWithChildren>();
@@ -148,7 +147,10 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
         return new PageableReadOnlyCollection<ResultElement>
         {
             TotalCount = (uint) commonInOtherTypesClassesCount,
-            Items = orderedQuery.ToImmutableArray()
+            Items = orderedQuery
+                .Skip((int) (currentPageIndex * pageSize))
+                .Take((int) pageSize)
+                .ToImmutableArray()
         };
     }
 

@@ -37,10 +37,10 @@ public sealed class QueryHandler : IRequestHandler<Contracts.Classes.Get.GetPage
             query = query.Where(c => request.Ids.Contains(c.Id));
         }
 
-        if (request.ParentId is not null)
+        if (request.ParentId is not null || !string.IsNullOrWhiteSpace(request.NameContains))
         {
-            // Parent is loaded only when ParentId is given. Otherwise @class.Parent stays unloaded
-            // and the entry is built with a null parent.
+            // Parent is loaded when ParentId is given or a name search spans every level. Root
+            // classes listed without either have no parent to load.
             query = query.Include(c => c.Parent);
         }
 

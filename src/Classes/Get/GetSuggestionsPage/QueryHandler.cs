@@ -43,6 +43,8 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
 			.CountAsync(cancellationToken);
 
 		var entities = await db
+			.OrderBy(c => c.Name)
+			.ThenBy(c => c.Id)
 			.Skip((int)(page * pageCount))
 			.Take((int)pageCount)
 			.ToListAsync(cancellationToken);

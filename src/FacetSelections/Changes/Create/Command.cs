@@ -25,12 +25,12 @@ public record Command(
                 x => x.Selection.Filters is not null,
                 () =>
                 {
-                    // At least one filter must narrow the selection: every feature query
-                    // non-empty, or any class, brand or facet listed. A null collection counts as
-                    // unset.
+                    // At least one filter must narrow the selection: some feature queries, each
+                    // non-empty, or any class, brand or facet listed. A null or empty collection
+                    // counts as unset.
                     RuleFor(x => x.Selection.Filters)
                         .Must(x =>
-                                (x.FeaturesQuery?.All(y => y.Query.Any()) ?? false)
+                                (x.FeaturesQuery?.Any() == true && x.FeaturesQuery.All(y => y.Query.Any()))
                                 || (x.Classes?.Any() ?? false)
                                 || (x.Brands?.Any() ?? false)
                                 || (x.Facets?.Any() ?? false)

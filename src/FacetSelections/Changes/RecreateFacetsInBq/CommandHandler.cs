@@ -263,6 +263,13 @@ as
     private static void AddClassIdsInFilterRaw(
         StringBuilder queryBuilder, string columnName, ICollection<Guid> classIds)
     {
+        // None of the given classes exist, so no row can match.
+        if (classIds.Count == 0)
+        {
+            queryBuilder.Append("(1 != 1) or ");
+            return;
+        }
+
         queryBuilder.Append($"({columnName} in (");
 
         foreach (var classId in classIds)

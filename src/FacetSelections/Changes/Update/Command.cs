@@ -20,12 +20,11 @@ public record Command(Guid Id, Selection Selection) : IRequest, IRequest<Unit>
 
 			When(x => x.Selection.Filters is not null, () =>
 			{
-				// Requires a features query in which every group names an id, or a non-empty
-				// class, brand or facet list. An empty FeaturesQuery passes All, so it counts as
-				// enough.
+				// Requires a non-empty features query in which every group names an id, or a
+				// non-empty class, brand or facet list.
 				RuleFor(x => x.Selection.Filters)
 					.Must(x =>
-						(x.FeaturesQuery is not null && x.FeaturesQuery.All(y => y.Query.Any()))
+						(x.FeaturesQuery?.Any() == true && x.FeaturesQuery.All(y => y.Query.Any()))
 						|| x.Classes?.Any() == true
 						|| x.Brands?.Any() == true
 						|| x.Facets?.Any() == true)

@@ -42,6 +42,8 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
         // The lock is held until the method returns, covering the status check, the save and the
         // publish.
         using var _ = await _locker.TryLock(theEntity.Id, cancellationToken);
+        // Read again under the lock, so the check sees what an update that held it before saved.
+        await _dbContext.Entry(theEntity).ReloadAsync(cancellationToken);
 
         // Only Ready selections can be edited; anything else fails with a "notReady" failure under
         // "@".

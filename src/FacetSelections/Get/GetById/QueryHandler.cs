@@ -18,7 +18,8 @@ public sealed class QueryHandler : IRequestHandler<Query, Result>
 
     /// <summary>
     /// Class names come from the database, brand names from the brand view and facet names from
-    /// the products platform; each lookup is skipped when the filters name no such id.
+    /// the products platform; each lookup is skipped when the filters name no such id. An id that
+    /// is not found keeps a null name.
     /// </summary>
     public async Task<Result> Handle(Query request, CancellationToken cancellationToken)
     {
@@ -49,6 +50,10 @@ public sealed class QueryHandler : IRequestHandler<Query, Result>
             ? (await _mediator.Send(new Platform.Products.Contracts.Facets.GetByIds.Query(filters.FacetIds), cancellationToken))
                 .ToDictionary(f => f.Id, f => f.Name)
             : new Dictionary<Guid, string>();
+
+        foreach (var id in filters.ClassIds ?? []) classNamesMap.TryAdd(id, null);
+        foreach (var id in filters.BrandIds ?? []) brandNamesMap.TryAdd(id, null);
+        foreach (var id in filters.FacetIds ?? []) facetNamesMap.TryAdd(id, null);
 
         return Result.FromStorageEntity(theEntity, classNamesMap, brandNamesMap, facetNamesMap);
     }

@@ -76,9 +76,7 @@ public sealed class QueryHandler : IRequestHandler<Query, IReadOnlyCollection<Re
         var orderClause = request.SortBy switch
         {
             SortType.IsExactWord => "order by exact_word_facets_count " + sortDirection + ", feature asc",
-            _ when sortDirection == "asc" =>
-                "order by facets_count " + sortDirection + ", is_exact_word desc, feature asc",
-            _ => string.Empty
+            _ => "order by facets_count " + sortDirection + ", is_exact_word desc, feature asc"
         };
 
         // Each selection has its own table. The GUID uses the "N" format (32 hex digits, no

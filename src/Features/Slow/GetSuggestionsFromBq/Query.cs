@@ -46,10 +46,10 @@ public sealed class QueryHandler : IRequestHandler<Query, IReadOnlyCollection<st
         
         if (!string.IsNullOrWhiteSpace(request.NameStartsWith))
         {
-            // Only a prefix is matched, because the % wildcard is on the right only. The name is
-            // lowercased before matching, and the typed text is escaped before going into the SQL
-            // text.
-            whereBuilder.Append($"(lower(name) like '{request.NameStartsWith.EscapeForBq()}%') and ");
+            // Only a prefix is matched, because the % wildcard is on the right only. The name and
+            // the typed text are lowercased before matching, and the typed text is escaped before
+            // going into the SQL text.
+            whereBuilder.Append($"(lower(name) like '{request.NameStartsWith.EscapeForBq().ToLowerInvariant()}%') and ");
         }
 
         whereBuilder
