@@ -55,14 +55,14 @@ internal sealed class ClassHierarchyValidator : AbstractValidator<HierarchyNode>
                             .MustAsync(
                                 async (x, cancellationToken) =>
                                 {
-                                    var patentDepth = GetPatentDepth(_parentNode ?? new Storage.Classes.Class());
+                                    var parentDepth = GetParentDepth(_parentNode ?? new Storage.Classes.Class());
 
                                     var childrenDepth = await GetChildrenDepth(x.Id, cancellationToken);
 
                                     // Counts levels including the node itself. Example: a parent
                                     // with two ancestors gives 3 and a node with grandchildren
                                     // gives 2, so 3 + 2 + 1 = 6, the largest allowed.
-                                    return patentDepth + childrenDepth + 1 <= MaxHierarchyDepth;
+                                    return parentDepth + childrenDepth + 1 <= MaxHierarchyDepth;
                                 }
                             )
                             .WithMessage("maxHierarchyDepth");
@@ -70,7 +70,7 @@ internal sealed class ClassHierarchyValidator : AbstractValidator<HierarchyNode>
                         // Rejects a parent whose ancestor chain already contains this node,
                         // because that would form a loop.
                         RuleFor(node => node.Id).Must(id =>
-                                !GetPatentsId(_parentNode ?? new Storage.Classes.Class()).ToArray().Contains(id)
+                                !GetParentIds(_parentNode ?? new Storage.Classes.Class()).ToArray().Contains(id)
                             )
                             .WithMessage("recursion");
                     }
@@ -83,7 +83,7 @@ internal sealed class ClassHierarchyValidator : AbstractValidator<HierarchyNode>
     {
         // Loads the parent plus up to five ancestors. AsNoTracking keeps these reads out of the
         // change tracker of the context the handler later saves.
-        var theEntity = await _dbContext.Classes.AsQueryable()
+        _parentNode = await _dbContext.Classes.AsQueryable()
             .AsNoTracking()
             .Include(x => x.Parent)
             .ThenInclude(x => x.Parent)
@@ -91,8 +91,6 @@ internal sealed class ClassHierarchyValidator : AbstractValidator<HierarchyNode>
             .ThenInclude(x => x.Parent)
             .ThenInclude(x => x.Parent)
             .SingleOrDefaultAsync(x => x.Id == id, cancellationToken);
-
-        _parentNode = theEntity as Storage.Classes.Class;
     }
 
     /// <summary>
@@ -140,13 +138,13 @@ internal sealed class ClassHierarchyValidator : AbstractValidator<HierarchyNode>
     /// Counts 1 for the node plus one per loaded ancestor, so with the include chain the result is
     /// at most 6.
     /// </summary>
-    private int GetPatentDepth([NotNull] Storage.Classes.Class node)
+    private int GetParentDepth([NotNull] Storage.Classes.Class node)
     {
         var depth = 1;
 
         if (node.Parent is not null)
         {
-            depth += GetPatentDepth(node.Parent);
+            depth += GetParentDepth(node.Parent);
         }
 
         return depth;
@@ -155,11 +153,11 @@ internal sealed class ClassHierarchyValidator : AbstractValidator<HierarchyNode>
     /// <summary>
     /// Yields ancestor ids root first and ends with the node's own id.
     /// </summary>
-    private IEnumerable<Guid> GetPatentsId([NotNull] Storage.Classes.Class node)
+    private IEnumerable<Guid> GetParentIds([NotNull] Storage.Classes.Class node)
     {
         if (node.Parent is not null)
         {
-            foreach (var id in GetPatentsId(node.Parent))
+            foreach (var id in GetParentIds(node.Parent))
             {
                 yield return id;
             }

@@ -13,12 +13,12 @@ public abstract record AbstractCommand(
 	{
 		public Validator(FacetClassifierDbContext dbContext)
 		{
-			_ = RuleFor(x => x.FacetSelectionId)
+			RuleFor(x => x.FacetSelectionId)
 				.NotEmpty().WithMessage("missing");
 
 			// The existence check queries the database asynchronously, so this validator must be
 			// run with ValidateAsync.
-			_ = RuleFor(x => x.ClassId)
+			RuleFor(x => x.ClassId)
 				.NotEmpty().WithMessage("missing")
 				.MustAsync(
 					(id, ct) => dbContext.Classes.AsQueryable().AnyAsync(c => c.Id == id, ct)

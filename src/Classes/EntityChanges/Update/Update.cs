@@ -36,12 +36,10 @@ public record Command(Guid Id, ClassChanges Changes) : IRequest
             // The class's own row is excluded, so keeping the current name passes.
             RuleFor(x => new { x.Id, x.Changes.Name }).MustAsync(async (idName, ct) =>
                 {
-                    var isNameExists = await dbContext.Classes.AsQueryable().AnyAsync(
+                    return !await dbContext.Classes.AsQueryable().AnyAsync(
                         c => c.Name == idName.Name && c.Id != idName.Id,
                         ct
                     );
-
-                    return !isNameExists;
                 }
             ).WithMessage("duplicate");
 

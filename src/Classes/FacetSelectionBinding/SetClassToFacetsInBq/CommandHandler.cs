@@ -45,6 +45,6 @@ where
             [
                 new BigQueryParameter("classId",   BigQueryDbType.String,    request.ClassId.ToString("N")),
                 new BigQueryParameter("updatedAt", BigQueryDbType.Timestamp, updatedAt)
-            ], null, null, cancellationToken: cancellationToken);
+            ], cancellationToken: cancellationToken);
     }
 }

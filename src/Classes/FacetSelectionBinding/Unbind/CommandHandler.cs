@@ -34,7 +34,7 @@ public sealed class CommandHandler : IRequestHandler<Command, TotalAndAffectedCo
     public async Task<TotalAndAffectedCounts> Handle(Command request, CancellationToken cancellationToken)
     {
         using ILock? classLock     = await _classLocker.TryLock(request.ClassId, cancellationToken);
-        using ILock? selectionLocker = await _selectionLocker.TryLock(request.FacetSelectionId, cancellationToken);
+        using ILock? selectionLock = await _selectionLocker.TryLock(request.FacetSelectionId, cancellationToken);
         // Validation runs after both lock attempts, so the checks see the state this handler then
         // changes.
         await new Command.Validator(_dbContext).ValidateAndThrowAsync(request, cancellationToken);
@@ -67,8 +67,7 @@ public sealed class CommandHandler : IRequestHandler<Command, TotalAndAffectedCo
         // This is the last point to cancel. The warehouse update below gets no token, so once it
         // starts it runs to completion.
         cancellationToken.ThrowIfCancellationRequested();
-        long affectedCountBq = await _mediator.Send(new UnsetClassFromFacetsInBq.Command(theSelection.Id, request.ClassId, null), default);
-        uint affectedCount   = (uint)affectedCountBq;
+        uint affectedCount = (uint)await _mediator.Send(new UnsetClassFromFacetsInBq.Command(theSelection.Id, request.ClassId, null), default);
         // Clamped at zero instead of wrapping: a count of 10 with 3 affected gives 7, and 5 with 8
         // gives 0.
         theClass.FacetsCount = affectedCount > theClass.FacetsCount ? 0u : theClass.FacetsCount - affectedCount;

@@ -44,6 +44,6 @@ where
             new BigQueryParameter("newClassId", BigQueryDbType.String, request.NewClassId?.ToString("N")),
             new BigQueryParameter("oldClassId", BigQueryDbType.String, request.OldClassId.ToString("N")),
             new BigQueryParameter("updatedAt",  BigQueryDbType.Timestamp, updatedAt),
-        ], null, null, cancellationToken: cancellationToken);
+        ], cancellationToken: cancellationToken);
     }
 }

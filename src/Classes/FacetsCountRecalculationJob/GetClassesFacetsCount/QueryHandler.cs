@@ -31,15 +31,13 @@ public class QueryHandler(BigQueryClient client, IOptions<BqOptions> bqOptions)
     private async IAsyncEnumerable<Class> GetEnumerable(BigQueryResults queryResult,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        var rows = queryResult.GetRowsAsync().WithCancellation(cancellationToken).GetAsyncEnumerator();
-
         // Disposed even if the consumer stops early or cancels.
-        await using var enumerator = rows;
+        await using var enumerator = queryResult.GetRowsAsync().WithCancellation(cancellationToken).GetAsyncEnumerator();
         while (await enumerator.MoveNextAsync())
         {
-            var facet = enumerator.Current;
+            var row = enumerator.Current;
             // A class_id that is not a GUID throws here and ends the stream.
-            yield return new Class(Guid.Parse((string)facet["class_id"]), (long)facet["facets_count"]);
+            yield return new Class(Guid.Parse((string)row["class_id"]), (long)row["facets_count"]);
         }
     }
 

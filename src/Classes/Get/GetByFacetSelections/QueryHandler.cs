@@ -9,7 +9,6 @@ using Platform.Products.FacetClassifier.Classes.Get.GetIdsForSelection;
 using Platform.Products.FacetClassifier.Storage;
 using Platform.Products.FacetClassifier.Storage.Classes;
 using MediatR;
-using ArgumentOutOfRangeException = System.ArgumentOutOfRangeException;
 namespace Platform.Products.FacetClassifier.Classes.Get.GetByFacetSelections;
 
 public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<ResultElement>>
@@ -81,7 +80,7 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
             _ => throw new ArgumentOutOfRangeException(nameof(request.SortBy), request.SortBy, null)
         };
 
-        var result = new PageableReadOnlyCollection<ResultElement>
+        return new PageableReadOnlyCollection<ResultElement>
         {
             TotalCount = rawClassesTotalCount,
             Items = resultElements
@@ -89,20 +88,16 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
                 .Take((int)pageCount)
                 .ToImmutableArray()
         };
-
-        return result;
     }
 
     private async Task<Result> GetClassFacetsCountMap(
         Query request,
         CancellationToken cancellationToken)
     {
-        var queryByFacetSelectionRequest = new GetIdsForSelection.Query(
+        return await _mediator.Send(new GetIdsForSelection.Query(
             request.FacetSelectionId,
             request.SortBy,
-            request.SortDirection);
-        
-        return await _mediator.Send(queryByFacetSelectionRequest, cancellationToken);
+            request.SortDirection), cancellationToken);
     }
 
     private async Task<IDictionary<Guid, string>> GetBrandNamesMap(
@@ -120,8 +115,7 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
             .Distinct()
             .ToImmutableArray();
 
-        var brandsQuery = new Brands.GetList.Query(brandIds);
-        var brands = await _mediator.Send(brandsQuery, cancellationToken);
+        var brands = await _mediator.Send(new Brands.GetList.Query(brandIds), cancellationToken);
 
         return brands
             .ToDictionary(x => x.Id, x => x.Name);

@@ -58,19 +58,19 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
                 .ThenInclude(c => c.Parent)
             .AsQueryable();
 
-        var qClassesInClasses = qClasses
+        var matchedClassesQuery = qClasses
             .Where(c => classIds.Contains(c.Id));
 
         // TotalCount is the number of matched classes before grouping. It can differ from the
         // number of top-level rows returned.
-        var commonInOtherTypesClassesCount = await qClassesInClasses
+        var matchedClassesCount = await matchedClassesQuery
             .CountAsync(cancellationToken);
         
         // The top-level rows are paged after the sort below.
-        var rawClasses = await qClassesInClasses
+        var rawClasses = await matchedClassesQuery
             .ToArrayAsync(cancellationToken);
         
-        var children = new List<ClassWithChildren>();
+        var topLevelRows = new List<ClassWithChildren>();
 
         foreach (var c in rawClasses)
         {
@@ -81,21 +81,21 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
 
             var node = isMultilevelClass && c.Parent is not null ? c.Parent : c;
             
-            var nChildren = isMultilevelClass ? [c] : new List<Class>();
+            var nodeChildren = isMultilevelClass ? [c] : new List<Class>();
             
             // Each node id is added once, so at most one match exists. A matched parent found
             // after its child reuses the existing row and adds no child.
-            var existingChildren = children.SingleOrDefault(x => x.Class.Id == node.Id);
+            var existingRow = topLevelRows.SingleOrDefault(x => x.Class.Id == node.Id);
                 
-            if (existingChildren is null)
-                children.Add(new ClassWithChildren(node, nChildren));
-            else if( nChildren.Count > 0)
-                existingChildren.AddChild(nChildren[0]);
+            if (existingRow is null)
+                topLevelRows.Add(new ClassWithChildren(node, nodeChildren));
+            else if( nodeChildren.Count > 0)
+                existingRow.AddChild(nodeChildren[0]);
         }
 
         var classesWithDescendants = new List<Class>();
 
-        foreach (var item in children)
+        foreach (var item in topLevelRows)
         {
             classesWithDescendants.Add(item.Class);
             
@@ -109,7 +109,7 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
         // selection.
         var childrenCountMap = await GetChildrenCountMap(classesWithDescendants.Select(x => x.Id).ToArray(), cancellationToken);
 
-        var items = children.Select(item =>
+        var items = topLevelRows.Select(item =>
             ResultElement.FromStorageEntity(
                 item.Class,
                 brandNamesMap,
@@ -146,7 +146,7 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
         
         return new PageableReadOnlyCollection<ResultElement>
         {
-            TotalCount = (uint) commonInOtherTypesClassesCount,
+            TotalCount = (uint) matchedClassesCount,
             Items = orderedQuery
                 .Skip((int) (currentPageIndex * pageSize))
                 .Take((int) pageSize)
@@ -164,13 +164,11 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
 
     private async Task<GetIdsForSelection.Result> GetClassFacetsCountMap(Query request, CancellationToken cancellationToken)
     {
-        var classFacetsCountMap = await _mediator.Send(new GetIdsForSelection.Query(
+        return await _mediator.Send(new GetIdsForSelection.Query(
             request.FacetSelectionId, 
             request.SortBy,
             request.SortDirection
             ), cancellationToken);
-        
-        return classFacetsCountMap;
     }
     
     private async Task<IDictionary<Guid, string>> GetBrandNamesMap(ICollection<Class> rawClasses,
@@ -183,14 +181,14 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
         var brandIds = rawClasses.Where(x => x.BrandId is not null).Select(c => c.BrandId!.Value).Distinct()
             .ToImmutableArray();
 
-        var brandsQuery = await _mediator.Send(new Brands.GetList.Query(brandIds), cancellationToken);
+        var brands = await _mediator.Send(new Brands.GetList.Query(brandIds), cancellationToken);
 
-        return brandsQuery.ToDictionary(x => x.Id, x => x.Name);
+        return brands.ToDictionary(x => x.Id, x => x.Name);
     }
 
     private async Task<IDictionary<Guid, int>> GetChildrenCountMap(ICollection<Guid> ids, CancellationToken cancellationToken)
     {
-        var childrenCountDictionary = await _dbContext.Classes
+        var rawChildren = await _dbContext.Classes
             .AsQueryable()
             .AsNoTracking()
             .Where(x => x.ParentId != null)
@@ -199,7 +197,7 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
             .ToArrayAsync(cancellationToken);
         
         // The key always has a value because only rows with a ParentId were selected.
-        return childrenCountDictionary.GroupBy(x => x.ParentId).ToDictionary(x => x.Key!.Value, x => x.Count());
+        return rawChildren.GroupBy(x => x.ParentId).ToDictionary(x => x.Key!.Value, x => x.Count());
     }
 
     private int GetClassDepth(Class @class)

@@ -36,8 +36,8 @@ public sealed class QueryHandler: IRequestHandler<Query, Result>
         // Each side of the SQL groups by class id, so ToDictionary meets no duplicate keys. One id
         // can still appear in both dictionaries.
         return new Result(
-            ExpertClasses: classes.Where(x => x.IsExpert).ToDictionary(x => Guid.Parse(x.Item1!), x => x.Item2),
-            AutomaticClasses: classes.Where(x => !x.IsExpert).ToDictionary(x => Guid.Parse(x.Item1!), x => x.Item2)
+            ExpertClasses: classes.Where(x => x.IsExpert).ToDictionary(x => Guid.Parse(x.ClassId!), x => x.Count),
+            AutomaticClasses: classes.Where(x => !x.IsExpert).ToDictionary(x => Guid.Parse(x.ClassId!), x => x.Count)
         );
     }
 

@@ -9,7 +9,6 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Platform.Products.FacetClassifier.Brands;
 using Platform.Products.FacetClassifier.Storage;
-using ArgumentOutOfRangeException = System.ArgumentOutOfRangeException;
 
 namespace Platform.Products.FacetClassifier.Classes.Get.GetPage;
 
@@ -67,8 +66,7 @@ public sealed class QueryHandler : IRequestHandler<Contracts.Classes.Get.GetPage
         
         // The count is taken before sorting and paging, so TotalCount reflects every match, not
         // just this page.
-        var itemsCount = await query.CountAsync(cancellationToken);
-        var totalCount = (uint)itemsCount;
+        var totalCount = (uint)await query.CountAsync(cancellationToken);
 
         // NoSort still orders by name, ascending unless Desc is requested. The date sorts are
         // descending unless Asc is given explicitly.
@@ -147,10 +145,8 @@ public sealed class QueryHandler : IRequestHandler<Contracts.Classes.Get.GetPage
             .Select(x => new { x.ParentId, x.Id })
             .ToArrayAsync(cancellationToken);
 
-        var childrenCountMap = rawChildren
+        return rawChildren
             .GroupBy(x => x.ParentId)
             .ToDictionary(x => x.Key!.Value, x => x.Count());
-
-        return childrenCountMap;
     }
 }

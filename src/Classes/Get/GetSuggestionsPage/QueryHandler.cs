@@ -27,7 +27,7 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
 	{
 		var (page, pageCount) = request.As<IPageableRequest>().GetNormalizedValues();
 
-		var db = _dbContext
+		var query = _dbContext
 			.Classes
 			.AsQueryable()
 			.AsNoTracking()
@@ -36,27 +36,25 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
 
 		// A null, empty or whitespace LocalityId searches all localities.
 		if (!string.IsNullOrWhiteSpace(request.LocalityId))
-			db = db.Where(x => x.LocalityId == request.LocalityId);
+			query = query.Where(x => x.LocalityId == request.LocalityId);
 
 		// Taken before Skip/Take so it counts all matches, not just this page.
-		var totalCount = await db
+		var totalCount = await query
 			.CountAsync(cancellationToken);
 
-		var entities = await db
+		var entities = await query
 			.OrderBy(c => c.Name)
 			.ThenBy(c => c.Id)
 			.Skip((int)(page * pageCount))
 			.Take((int)pageCount)
 			.ToListAsync(cancellationToken);
 
-		var dto = new PageableReadOnlyCollection<ResultElement>
+		return new PageableReadOnlyCollection<ResultElement>
 		{
 			TotalCount = (uint)totalCount,
 			Items = entities
 				.Select(ResultElement.FromStorageEntity)
 				.ToImmutableArray()
 		};
-
-		return dto;
 	}
 }

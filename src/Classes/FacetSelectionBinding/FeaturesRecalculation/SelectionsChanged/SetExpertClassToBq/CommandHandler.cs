@@ -31,7 +31,7 @@ where class_id is null or class_id != @classId",
             [
                 new BigQueryParameter("classId",   BigQueryDbType.String,    request.ClassId.ToString("N")),
                 new BigQueryParameter("updatedAt", BigQueryDbType.Timestamp, updatedAt),
-            ], null, null, cancellationToken: cancellationToken);
+            ], cancellationToken: cancellationToken);
 
         return result.NumDmlAffectedRows.GetValueOrDefault();
     }
