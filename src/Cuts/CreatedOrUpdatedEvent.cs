@@ -17,7 +17,7 @@ public record CreatedOrUpdatedEvent(string LanguageId, string Cut, IReadOnlyColl
         return new CreatedOrUpdatedEvent(
             cut.LanguageId,
             cut.Id,
-            (IReadOnlyCollection<string>?)cut.CutFeatures?.Select(c => c.FeatureId).ToImmutableArray() ??
+            cut.CutFeatures?.Select(c => c.FeatureId).ToImmutableArray() ??
             ImmutableArray<string>.Empty);
     }
 }

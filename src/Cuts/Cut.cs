@@ -18,7 +18,7 @@ public record Cut(string LanguageId, string Id, string Name, IReadOnlyCollection
             cut.LanguageId,
             cut.Id,
             cut.Id,
-            (IReadOnlyCollection<IdName<string>>?)cut.CutFeatures?.Select(cf => new IdName<string> {Id = cf.FeatureId, Name = cf.FeatureId }).ToImmutableArray() ?? ImmutableArray<IdName<string>>.Empty
+            cut.CutFeatures?.Select(cf => new IdName<string> {Id = cf.FeatureId, Name = cf.FeatureId }).ToImmutableArray() ?? ImmutableArray<IdName<string>>.Empty
         );
     }
 }

@@ -31,17 +31,15 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
 
 		// Total is taken before paging so it counts all cuts in the language filter.
 		var total = await query.CountAsync(cancellationToken);
-		var (p, r) = request.As<IPageableRequest>().GetNormalizedValues();
+		var (page, pageCount) = request.As<IPageableRequest>().GetNormalizedValues();
 
 		// LanguageId then Id gives a fixed order, so unfiltered pages neither overlap nor skip
 		// rows.
 		var items = await query.OrderBy(c => c.LanguageId).ThenBy(c => c.Id)
-		                       .Skip((int) (p * r))
-		                       .Take((int) r)
+		                       .Skip((int) (page * pageCount))
+		                       .Take((int) pageCount)
 		                       .ToArrayAsync(cancellationToken);
 
-		var dto = new PageableReadOnlyCollection<Cut>(total, items.Select(Cut.FromStorageEntity));
-
-		return dto;
+		return new PageableReadOnlyCollection<Cut>(total, items.Select(Cut.FromStorageEntity));
 	}
 }

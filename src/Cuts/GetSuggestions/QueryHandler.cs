@@ -32,20 +32,18 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
 
 		// Counted before Skip/Take, so total covers every match, not just this page.
 		var total = await query.CountAsync(cancellationToken);
-		var (p, r) = request.As<IPageableRequest>().GetNormalizedValues();
-		// Ordering by Id keeps pages stable; with p = 2 and r = 100, 200 rows are skipped.
+		var (page, pageCount) = request.As<IPageableRequest>().GetNormalizedValues();
+		// Ordering by Id keeps pages stable; with page = 2 and pageCount = 100, 200 rows are skipped.
 		var items = await query.OrderBy(b => b.Id)
-		                       .Skip((int) (p * r))
-		                       .Take((int) r)
+		                       .Skip((int) (page * pageCount))
+		                       .Take((int) pageCount)
 		                       .ToListAsync(cancellationToken);
 
 		// Suggestions carry only the cut Id, so it fills both Id and Name.
-		var result = new PageableReadOnlyCollection<IdName<string>>(total, items.Select(x => new IdName<string>
+		return new PageableReadOnlyCollection<IdName<string>>(total, items.Select(x => new IdName<string>
 		                                                                                     {
 			                                                                                     Id   = x.Id,
 			                                                                                     Name = x.Id
 		                                                                                     }));
-
-		return result;
 	}
 }

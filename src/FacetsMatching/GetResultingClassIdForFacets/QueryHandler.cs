@@ -30,10 +30,8 @@ public sealed class QueryHandler : IRequestHandler<Query, IReadOnlyCollection<Re
 			facetsWithMarkup)
 		, cancellationToken);
 
-		var result = await _mediator.Send(new GetFinalClasses.Query(
+		return await _mediator.Send(new GetFinalClasses.Query(
 			facetsWithClasses)
 		, cancellationToken);
-
-		return result;
 	}
 }

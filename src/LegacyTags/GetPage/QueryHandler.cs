@@ -15,7 +15,7 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
     private readonly IMediator _mediator;
 
     public QueryHandler(IMediator mediator) =>
-        this._mediator = mediator;
+        _mediator = mediator;
 
     public async Task<PageableReadOnlyCollection<ResultElement>> Handle(Query request,
         CancellationToken cancellationToken)
@@ -29,7 +29,7 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
         var (normalizedPage, normalizedPageCount) = request.As<IPageableRequest>().GetNormalizedValues();
 
         // The offset is page times page size, so page 2 with 10 per page skips 20 rows.
-        IReadOnlyCollection<GetPageFromBq.ResultElement> tags = await this._mediator.Send(
+        IReadOnlyCollection<GetPageFromBq.ResultElement> tags = await _mediator.Send(
             new GetPageFromBq.Query(request.FacetSelectionId,
                 request.NameContains,
                 request.SortBy,
@@ -38,7 +38,7 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
 
         // The count takes only the selection and name filter, so TotalCount spans every matching
         // tag, not just this page.
-        long count = await this._mediator.Send(new GetCountFromBq.Query(request.FacetSelectionId, request.NameContains),
+        long count = await _mediator.Send(new GetCountFromBq.Query(request.FacetSelectionId, request.NameContains),
             cancellationToken);
 
         return new PageableReadOnlyCollection<ResultElement>

@@ -103,9 +103,9 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
             {
                 yield return child;
 
-                foreach (var i in UnwindChildren(child))
+                foreach (var descendant in UnwindChildren(child))
                 {
-                    yield return i;
+                    yield return descendant;
                 }
             }
         }

@@ -118,18 +118,18 @@ public sealed class QueryHandler : IRequestHandler<Query, IReadOnlyCollection<Re
         continue;
       }
 
-      ClassWithBrand[] firstAppropriateClassChain = (await _mediator.Send(new Classes.Get.GetClassesWithBrands.Query(originClassesId), cancellationToken))
+      ClassWithBrand[] brandedClasses = (await _mediator.Send(new Classes.Get.GetClassesWithBrands.Query(originClassesId), cancellationToken))
                                                     .Where(c => c.BrandId != null)
                                                     .ToArray();
 
       // No branded class, or several, gives no single winner, and the facet stays as filtered.
-      if (firstAppropriateClassChain.Length != 1)
+      if (brandedClasses.Length != 1)
       {
         result.AddLast(facetClasses);
         continue;
       }
 
-      Guid brandClassId = firstAppropriateClassChain.Single().Id;
+      Guid brandClassId = brandedClasses.Single().Id;
       // Only slots holding the branded class survive, and the constructor compacts predicted
       // slots: (A, B, C) with C branded becomes (null, C, null).
       result.AddLast(new ResultElement(facetClasses.Id,

@@ -28,7 +28,7 @@ namespace Platform.Products.FacetClassifier.FacetsMatching.GetResultingClassIdFo
             var facetsWithSelectedClass = request.FacetsWithClasses
                 .Select(facetInfo =>
                 {
-                    var classId = default(Guid?);
+                    Guid? classId = null;
                     if (facetInfo.ExpertlyAssignedId.HasValue)
                     {
                         // An assigned class is kept only when the first prediction is absent or
@@ -58,21 +58,21 @@ namespace Platform.Products.FacetClassifier.FacetsMatching.GetResultingClassIdFo
 
 
             // Only distinct non-null classes are sent, so each chain is requested once.
-            var parentIds = facetsWithSelectedClass
+            var selectedClassIds = facetsWithSelectedClass
                 .Where(facet => facet.classId != null)
                 .Select(facet => facet.classId!.Value)
                 .Distinct()
                 .ToImmutableArray();
 
             var parentIdsChains = await _mediator.Send(
-                    new Classes.GetParentIdsChains.Query(parentIds),
+                    new Classes.GetParentIdsChains.Query(selectedClassIds),
                     cancellationToken
                 );
 
 
             // Facets without a class get a default ClassInfo; the others expect a returned chain.
             // Rows with a default facet Id are dropped.
-            var joinedWithParentIdsChains = facetsWithSelectedClass.FullOuterJoin(
+            return facetsWithSelectedClass.FullOuterJoin(
                     parentIdsChains,
                     facet => facet.classId,
                     parentChain => parentChain?.ClassId,
@@ -80,13 +80,11 @@ namespace Platform.Products.FacetClassifier.FacetsMatching.GetResultingClassIdFo
                         facet.Id,
                         facet.classId is not null
                             ? new ResultElement.ClassInfo(facet.classId.Value, parentChain!.ParentIdsChain)
-                            : default
+                            : null
                     )
                 )
                 .Where(facet => facet.Id != default)
                 .ToImmutableArray();
-
-            return joinedWithParentIdsChains;
         }
     }
 }

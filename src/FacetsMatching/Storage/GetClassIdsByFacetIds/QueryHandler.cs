@@ -39,14 +39,13 @@ public sealed class QueryHandler : IRequestHandler<Query, IReadOnlyCollection<Re
         );
         // The second join adds every requested facet, giving ones with no stored class a Response
         // with both ids null.
-        var result = expertOrAutomaticClasses
+        return expertOrAutomaticClasses
             .FullOuterJoin(
                 request.FacetIds,
                 classes => classes.FacetId,
                 facetId => facetId,
-                (classes, facetId, key) => classes ?? new Response(facetId, default, default)
+                (classes, facetId, key) => classes ?? new Response(facetId, null, null)
             )
             .ToImmutableArray();
-        return result;
     }
 }
