@@ -19,9 +19,7 @@ public sealed class QueryHandler : IRequestHandler<Query, long>
 
     public async Task<long> Handle(Query request, CancellationToken cancellationToken)
     {   
-        var whereQuery = new WhereQuery();
-
-        var where = whereQuery.GetQuery(
+        var where = new WhereQuery().GetQuery(
             request.LanguageId,
             request.LocalityId,
             request.NameContains,

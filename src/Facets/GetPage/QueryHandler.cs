@@ -93,7 +93,7 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
 
             // This is an inner join, so a facet with no markup result is dropped. The original
             // facet order is kept.
-            facets = facets.Join(dynamicMarkupList, inner => inner.Id, outer => outer.Id, (facet, markup) => facet with
+            facets = facets.Join(dynamicMarkupList, facet => facet.Id, markup => markup.Id, (facet, markup) => facet with
                 {
                     MarkedUpByCutsPercent = markup.MarkedUpByCutsPercent,
                     Cuts = markup.Cuts,

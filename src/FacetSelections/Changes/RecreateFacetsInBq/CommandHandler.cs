@@ -187,22 +187,22 @@ as
             if (queryGroups.Any(fq => fq.Query.Any()))
             {
                 queryBuilder.Append('(');
-                foreach (var featureQuery in queryGroups)
+                foreach (var queryGroup in queryGroups)
                 {
-                    if (featureQuery.Query.Any())
+                    if (queryGroup.Query.Any())
                     {
-                        if (featureQuery.IsExcluded == true)
+                        if (queryGroup.IsExcluded == true)
                         {
                             queryBuilder.Append("not ");
                         }
 
                         queryBuilder.Append('(');
 
-                        foreach (var feature in featureQuery.Query)
+                        foreach (var value in queryGroup.Query)
                         {
                             queryBuilder
                                 .Append('\'')
-                                .AppendEscaped(feature)
+                                .AppendEscaped(value)
                                 .Append($"' in unnest({columnName}) or ");
                         }
                         

@@ -2,10 +2,7 @@ using MediatR;
 
 namespace Platform.Products.FacetClassifier.FacetSelections.Changes.ShouldDeleteStale;
 
-public record Event : INotification
-{
-    public Event() { }
-}
+public record Event : INotification;
 
 public sealed class EventHandler : INotificationHandler<Event>
 {

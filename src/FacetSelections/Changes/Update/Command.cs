@@ -7,7 +7,7 @@ using Platform.Products.FacetClassifier.Storage;
 
 namespace Platform.Products.FacetClassifier.FacetSelections.Changes.Update;
 
-public record Command(Guid Id, Selection Selection) : IRequest, IRequest<Unit>
+public record Command(Guid Id, Selection Selection) : IRequest
 {
 	#region Validator
 

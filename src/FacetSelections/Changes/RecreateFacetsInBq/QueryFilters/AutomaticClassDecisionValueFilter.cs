@@ -52,7 +52,6 @@ public sealed class AutomaticClassDecisionValueFilter
     {
         // Throws rather than rounding when the decimal cannot be held exactly as a BigQuery
         // NUMERIC.
-        var decimalValue = BigQueryNumeric.FromDecimal(value, LossOfPrecisionHandling.Throw);
-        return decimalValue.ToString();
+        return BigQueryNumeric.FromDecimal(value, LossOfPrecisionHandling.Throw).ToString();
     }
 }
