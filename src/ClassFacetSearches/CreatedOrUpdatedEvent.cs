@@ -51,7 +51,7 @@ namespace Platform.Products.FacetClassifier.ClassFacetSearches
         /// unchanged.
         /// </summary>
         private static ExpertPredictor.Contracts.Classes.Definition GetDefinitionFromStored(
-            Platform.Products.FacetClassifier.Storage.ClassFacetSearches.Definition storedDefinition)
+            Storage.ClassFacetSearches.Definition storedDefinition)
         {
             return new ExpertPredictor.Contracts.Classes.Definition(
                 IsExactFeatures: storedDefinition.IsExactFeatures,

@@ -25,7 +25,7 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
 		Query request,
 		CancellationToken cancellationToken)
 	{
-		var db = _dbContext
+		var query = _dbContext
 			.ClassFacetSearches
 			.AsQueryable()
 			.AsNoTracking()
@@ -33,30 +33,28 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
 
 		// Order by class, then language, so each record keeps a fixed position and pages neither
 		// overlap nor skip rows.
-		db = db.OrderBy(cfs => cfs.ClassId)
+		query = query.OrderBy(cfs => cfs.ClassId)
 			.ThenBy(cfs => cfs.LanguageId);
 
 		if (request.ParentClassId is not null)
-			db = db.Where(x => x.Class.ParentId == request.ParentClassId.Value);
+			query = query.Where(x => x.Class.ParentId == request.ParentClassId.Value);
 
 		// Counted after the parent filter but before paging, so the total covers every matching
 		// record.
-		var totalCount = await db
+		var totalCount = await query
 			.CountAsync(cancellationToken);
 
 		var (page, pageCount) = request.As<IPageableRequest>().GetNormalizedValues();
 
 		// Zero-based page: page 2 with pageCount 10 skips 20 rows and takes the next 10.
-		db = db
+		query = query
 			.Skip((int)(page * pageCount))
 			.Take((int)pageCount);
 
-		var entities = await db.ToListAsync(cancellationToken);
+		var entities = await query.ToListAsync(cancellationToken);
 
-		var response = new PageableReadOnlyCollection<CreatedOrUpdatedEvent>(totalCount,
+		return new PageableReadOnlyCollection<CreatedOrUpdatedEvent>(totalCount,
 			entities
 				.Select(CreatedOrUpdatedEvent.FromStorageEntity));
-
-		return response;
 	}
 }

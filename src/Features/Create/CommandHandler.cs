@@ -44,7 +44,7 @@ public sealed class CommandHandler : IRequestHandler<Command, Key>
         // committed insert is always audited.
         await _mediator.Send
         (
-            new global::Platform.Products.FacetClassifier.EntityChangesAudit.FeatureChanged.Command
+            new EntityChangesAudit.FeatureChanged.Command
             (
                 ChangeType.Add,
                 storageEntity.LanguageId,

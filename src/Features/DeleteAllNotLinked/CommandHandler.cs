@@ -41,8 +41,7 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
 
         // One audit command is sent per language, listing every deleted Id. It runs after the
         // commit with CancellationToken.None, so cancellation cannot skip it.
-        var grouped = entitiesToDelete.GroupBy(x => x.LanguageId);
-        foreach (var changedForLanguage in grouped)
+        foreach (var changedForLanguage in entitiesToDelete.GroupBy(x => x.LanguageId))
             await _mediator.Send
             (
                 new EntityChangesAudit.FeatureChangedList.Command

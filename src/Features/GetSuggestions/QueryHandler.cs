@@ -40,14 +40,14 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
         // Counted before paging, so the total covers every row that matches the filters.
         var total = await queryable.CountAsync(cancellationToken);
 
-        var (skip, limit) = request.As<IPageableRequest>()
+        var (page, pageCount) = request.As<IPageableRequest>()
             .GetNormalizedValues();
 
         // Ordering by id keeps consecutive pages from overlapping or skipping rows.
         var data = await queryable
             .OrderBy(x => x.Id)
-            .Skip((int)(skip * limit))
-            .Take((int)limit)
+            .Skip((int)(page * pageCount))
+            .Take((int)pageCount)
             .ToListAsync(cancellationToken);
 
         return new PageableReadOnlyCollection<IdName<string>>(total, data.Select(x => new IdName<string>

@@ -47,9 +47,7 @@ public sealed class QueryHandler : IRequestHandler<Query, long>
         var bigQueryResults = await _client.ExecuteQueryAsync(query, Array.Empty<BigQueryParameter>(), cancellationToken: cancellationToken);
 
         // count(*) without grouping returns exactly one row, so SingleAsync always gets one value.
-        var resultCount = await bigQueryResults.GetRowsAsync().Select(x => (long) x["count"])
+        return await bigQueryResults.GetRowsAsync().Select(x => (long) x["count"])
             .SingleAsync(cancellationToken);
-
-        return resultCount;
     }
 }

@@ -29,18 +29,18 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
             return PageableReadOnlyCollection<ResultElement>.Empty;
         }
 
-        var (skip, limit) = request.As<IPageableRequest>()
+        var (page, pageCount) = request.As<IPageableRequest>()
             .GetNormalizedValues();
 
-        // Skip is used as a page index, so skip 2 with limit 5 starts at row 10.
-        var words = await _mediator.Send(new GetPageFromBq.Query
+        // The page is an index, so page 2 with pageCount 5 starts at row 10.
+        var features = await _mediator.Send(new GetPageFromBq.Query
         (
             request.FacetSelectionId,
             request.NameContains,
             request.SortBy,
             request.SortDirection,
-            skip * limit,
-            limit
+            page * pageCount,
+            pageCount
         ), cancellationToken);
 
         // The total uses the same selection and name filter as the page, but ignores sorting and
@@ -54,7 +54,7 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
         return new PageableReadOnlyCollection<ResultElement>
         {
             TotalCount = (uint)count,
-            Items = words.Select(r => new ResultElement
+            Items = features.Select(r => new ResultElement
                     (r.Name,
                         r.Name,
                         r.FacetsCount,

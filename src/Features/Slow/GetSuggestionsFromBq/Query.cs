@@ -77,10 +77,8 @@ limit @limit offset @offset";
             },
             cancellationToken: cancellationToken);
 
-        var result = await bigQueryResults.GetRowsAsync()
+        return await bigQueryResults.GetRowsAsync()
             .Select(row => (string) row["name"])
             .ToListAsync(cancellationToken);
-
-        return result;
     }
 }
