@@ -15,8 +15,7 @@ internal static class BqQueryStringBuildingExtensions
 
 	public static StringBuilder AppendEscaped(this StringBuilder builder, string @string)
 	{
-		@string = @string.EscapeForBq();
-		return builder.Append(@string);
+		return builder.Append(@string.EscapeForBq());
 	}
 
 	/// <summary>

@@ -16,9 +16,7 @@ public sealed class RecalculationSnapshotLocker
 
 	public async Task ThrowIfLocked(CancellationToken ct = default)
 	{
-		var isLocked = await _lockManager.IsLocked(Key);
-
-		if (isLocked)
+		if (await _lockManager.IsLocked(Key))
 			throw new LockNotAcquiredException("Snapshot is creating", Key);
 	}
 }

@@ -33,42 +33,38 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
             // If any group in features, cuts or words was added, removed or replaced, positional
             // diffing can't be trusted for any of them. All three then report the union of old and
             // new values as Update.
-            bool isAnyQueryGroupAddedOrDeleted = IsAnyQueryGroupAddedOrDeleted(request.OldDefinition, request.NewDefinition);
-
-            if (isAnyQueryGroupAddedOrDeleted)
+            if (IsAnyQueryGroupAddedOrDeleted(request.OldDefinition, request.NewDefinition))
             {
-                var ff = GetOldWithNew(request.OldDefinition.FeaturesQuery, request.NewDefinition.FeaturesQuery);
-                var cc = GetOldWithNew(request.OldDefinition.CutsQuery, request.NewDefinition.CutsQuery);
-                var wc = GetOldWithNew(request.OldDefinition.WordsQuery, request.NewDefinition.WordsQuery);
+                var featuresChanges = GetOldWithNew(request.OldDefinition.FeaturesQuery, request.NewDefinition.FeaturesQuery);
+                var cutsChanges = GetOldWithNew(request.OldDefinition.CutsQuery, request.NewDefinition.CutsQuery);
+                var wordsChanges = GetOldWithNew(request.OldDefinition.WordsQuery, request.NewDefinition.WordsQuery);
 
-                await _mediator.Send(new Features.Command(request.ClassId, request.LanguageId, ff));
-                await _mediator.Send(new Cuts.Command(request.ClassId, request.LanguageId, cc));
-                await _mediator.Send(new Words.Command(request.ClassId, request.LanguageId, wc));
+                await _mediator.Send(new Features.Command(request.ClassId, request.LanguageId, featuresChanges));
+                await _mediator.Send(new Cuts.Command(request.ClassId, request.LanguageId, cutsChanges));
+                await _mediator.Send(new Words.Command(request.ClassId, request.LanguageId, wordsChanges));
             }
             else
             {
                 // When IsExactFeatures flips, every feature value is affected, so old and new
                 // values are all sent as Update instead of a diff.
-                var ff = request.OldDefinition.IsExactFeatures == request.NewDefinition.IsExactFeatures
+                var featuresChanges = request.OldDefinition.IsExactFeatures == request.NewDefinition.IsExactFeatures
                     ? GetChanges(request.OldDefinition.FeaturesQuery, request.NewDefinition.FeaturesQuery)
                     : GetOldWithNew(request.OldDefinition.FeaturesQuery, request.NewDefinition.FeaturesQuery);
-                // wc holds the cuts changes and cc the words changes. Each is sent to the matching
-                // command below.
-                var wc = GetChanges(request.OldDefinition.CutsQuery, request.NewDefinition.CutsQuery);
-                var cc = GetChanges(request.OldDefinition.WordsQuery, request.NewDefinition.WordsQuery);
+                var cutsChanges = GetChanges(request.OldDefinition.CutsQuery, request.NewDefinition.CutsQuery);
+                var wordsChanges = GetChanges(request.OldDefinition.WordsQuery, request.NewDefinition.WordsQuery);
 
-                await _mediator.Send(new Features.Command(request.ClassId, request.LanguageId, ff));
-                await _mediator.Send(new Cuts.Command(request.ClassId, request.LanguageId, wc));
-                await _mediator.Send(new Words.Command(request.ClassId, request.LanguageId, cc));
+                await _mediator.Send(new Features.Command(request.ClassId, request.LanguageId, featuresChanges));
+                await _mediator.Send(new Cuts.Command(request.ClassId, request.LanguageId, cutsChanges));
+                await _mediator.Send(new Words.Command(request.ClassId, request.LanguageId, wordsChanges));
             }
 
             // When GtinsOnlyIfFacetHasOne flips, every GTIN in either list is affected. Each one
             // is sent once as Update.
-            var gc = request.OldDefinition.GtinsOnlyIfFacetHasOne != request.NewDefinition.GtinsOnlyIfFacetHasOne
+            var gtinsChanges = request.OldDefinition.GtinsOnlyIfFacetHasOne != request.NewDefinition.GtinsOnlyIfFacetHasOne
                 ? request.OldDefinition.Gtins.Concat(request.NewDefinition.Gtins).Distinct().Select(x => new ChangedValue(x, ChangeType.Update)).ToArray()
                 : GetChanges(request.OldDefinition.Gtins, request.NewDefinition.Gtins);
 
-            await _mediator.Send(new Gtins.Command(request.ClassId, request.LanguageId, gc));
+            await _mediator.Send(new Gtins.Command(request.ClassId, request.LanguageId, gtinsChanges));
         }
         else
         {
@@ -114,11 +110,11 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
 
         // Groups are paired by position. A pair counts as replaced when it shares no value: {a,b}
         // to {c} is replaced, {a,b} to {b,c} is not.
-        var groupsAdded = newQueryGroups
+        return newQueryGroups
             .Zip(oldQueryGroups, (@new, old) =>
             {
-                var newGroup = @new.Query ?? (IReadOnlyCollection<string>)Array.Empty<string>();
-                var oldGroup = old.Query ?? (IReadOnlyCollection<string>)Array.Empty<string>();
+                var newGroup = @new.Query ?? Array.Empty<string>();
+                var oldGroup = old.Query ?? Array.Empty<string>();
 
                 // Two empty or null groups share nothing but are not a replacement.
                 if (newGroup.Count == 0 && oldGroup.Count == 0)
@@ -128,8 +124,6 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
             })
             .ToArray()
             .Any(isGroupReplaced => isGroupReplaced);
-
-        return groupsAdded;
     }
 
     /// <summary>
@@ -240,14 +234,14 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
         if (isOldGroupExcluded == isNewGroupExcluded)
         {
             return GetChanges(
-                oldValue.Query ?? (IReadOnlyCollection<string>)Array.Empty<string>(),
-                newValue.Query ?? (IReadOnlyCollection<string>)Array.Empty<string>());
+                oldValue.Query ?? Array.Empty<string>(),
+                newValue.Query ?? Array.Empty<string>());
         }
 
         // When the exclusion flag flips, every value in either group changes meaning, so all of
         // them are reported as Add.
-        var values = (oldValue.Query ?? (IReadOnlyCollection<string>)Array.Empty<string>())
-            .Concat(newValue.Query ?? (IReadOnlyCollection<string>)Array.Empty<string>())
+        var values = (oldValue.Query ?? Array.Empty<string>())
+            .Concat(newValue.Query ?? Array.Empty<string>())
             .Distinct()
             .ToArray();
 

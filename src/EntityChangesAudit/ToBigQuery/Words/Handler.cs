@@ -23,21 +23,21 @@ public sealed class CommandHandler(BigQueryClient client, IOptions<Options> opti
         await ToAsyncEnumerable(request.Words
             .Select(changedValue =>
             {
-                var word = new BigQueryInsertRow();
+                var row = new BigQueryInsertRow();
 
                 // A null ClassId stays null; otherwise it is written as 32 hex digits without
                 // hyphens.
-                word.Add("class_id", request.ClassId?.ToString("N"));
-                word.Add("language_id", request.LanguageId);
-                word.Add("word", changedValue.Value);
-                word.Add("change_type", changedValue.ChangeType.ToString());
-                word.Add("created_at", currentDate);
+                row.Add("class_id", request.ClassId?.ToString("N"));
+                row.Add("language_id", request.LanguageId);
+                row.Add("word", changedValue.Value);
+                row.Add("change_type", changedValue.ChangeType.ToString());
+                row.Add("created_at", currentDate);
 
-                return word;
+                return row;
             }))
             .Batch(1000)
             .SinkInto(new BigQueryBulkTableSink(client, options.Value.Dataset, options.Value.WordsTable))
-            .Run(default);
+            .Run(CancellationToken.None);
     }
 
     /// <summary>
